@@ -13,7 +13,7 @@ namespace ZalriRa.Core;
 
 /// <summary>One redacted paste payload plus the on-screen source badge.</summary>
 public sealed record PackedContext(
-    ContextSource Source,
+    PackedContext.ContextSource Source,
     string Text,
     int Redactions,
     bool Truncated)

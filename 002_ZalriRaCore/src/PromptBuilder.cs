@@ -243,7 +243,7 @@ Rules:
         {
             text += " (App: " + input.AppName + ".)";
         }
-        if (input.Surface == MessageSurface.Email && !editingSelection)
+        if (input.Surface == Surface.Email && !editingSelection)
         {
             text += "\n" + EmailLayout(input.Style.ResolvedSignName, input.Style.ResolvedSignOff);
         }
@@ -266,7 +266,7 @@ Rules:
         if (!string.IsNullOrEmpty(whoIsWriting))
         {
             var name = input.Style.ResolvedSignName;
-            var sameName = name == whoIsWriting || input.Surface != MessageSurface.Email;
+            var sameName = name == whoIsWriting || input.Surface != Surface.Email;
             lines.Add(sameName
                 ? "I am " + whoIsWriting + "."
                 : $"I am {whoIsWriting} and I sign emails as \"{name}\".");
