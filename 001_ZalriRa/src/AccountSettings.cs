@@ -11,7 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using ZalriRa.Core;
-using ZalriRa.Core.ServerAPI;
+using static ZalriRa.Core.ServerAPI;
 
 namespace ZalriRa;
 

@@ -72,7 +72,7 @@ internal sealed class GeneralSettings
 
         // The empty id means the system default device and is always the first entry.
         var microphones = new List<(string Title, string Id)> { ("Windows default", "") };
-        microphones.AddRange(Windows.SpeechCapture.Microphones().Select(m => (m, m)));
+        microphones.AddRange(SpeechCapture.Microphones().Select(m => (m, m)));
         // A saved microphone missing from the list, such as an unplugged device, shows as the
         // default entry.
         var mic = UI.Picker(microphones,

@@ -2,7 +2,7 @@
  * Builds the secondary settings form, with conversation reading, browser access, pause, a
  * developer-only debug section, a confirmed style reset and the version and update check. Most
  * toggles write straight to settings, but browser access is read from and written to
- * Windows.BrowserAccess. The debug section rebuilds itself when its main toggle changes.
+ * BrowserAccess. The debug section rebuilds itself when its main toggle changes.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -43,10 +43,10 @@ internal sealed class MoreSettings
             UI.Section(null, null,
                 UI.Toggle("Use the conversation on screen", settings.Values.ReadsConversation,
                     on => settings.Update(s => s.ReadsConversation = on)),
-                UI.Toggle("Work with Chrome, Edge, Brave and Arc", Windows.BrowserAccess.IsAllowed, on =>
+                UI.Toggle("Work with Chrome, Edge, Brave and Arc", BrowserAccess.IsAllowed, on =>
                 {
-                    if (on) Windows.BrowserAccess.Allow();
-                    else Windows.BrowserAccess.Disallow();
+                    if (on) BrowserAccess.Allow();
+                    else BrowserAccess.Disallow();
                 }),
                 UI.Toggle("Pause ZalriRa", settings.Values.Paused, on => settings.Update(s => s.Paused = on))),
             Build.IsDeveloper ? debugSection : null,
