@@ -46,7 +46,7 @@ internal static class Benchmark
                 var runStarted = DateTime.UtcNow;
                 // Every run uses the same samples and the same fixed word list, so the timings
                 // stay comparable.
-                var text = await whisper.Transcribe(samples, language, ["Jona Rudd", "Elif Borow"], CancellationToken.None, isEdit: false);
+                var text = await whisper.Transcribe(samples, language, ["Jona Rudd", "Elif Borow"], CancellationToken.None);
                 Out($"{whisper.Engine} run {run}: {(DateTime.UtcNow - runStarted).TotalMilliseconds:0} ms: {text}");
             }
         }

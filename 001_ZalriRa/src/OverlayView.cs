@@ -281,7 +281,7 @@ sealed class OverlayView
 	{
 		// Only Warning messages get the orange icon. Every other kind gets the secondary-coloured
 		// icon.
-		var icon = message.Kind == MessageKind.Warning ? UI.Symbol("\uE7BA", 15, "Orange") : UI.Symbol("\uE946", 15, "TextSecondary");
+		var icon = message.Kind == OverlayMessage.MessageKind.Warning ? UI.Symbol("\uE7BA", 15, "Orange") : UI.Symbol("\uE946", 15, "TextSecondary");
 		var text = UI.VStack(2,
 			Fitting(message.Title, 13, FontWeights.Medium, lines: 2, maxWidth: 280),
 			message.Detail is null ? null : Fitting(message.Detail, 12, lines: 4, maxWidth: 280, secondary: true));

@@ -39,7 +39,7 @@ internal abstract record OverlayAction
 internal sealed record OverlayMessage(OverlayMessage.MessageKind Kind, string Title, string Detail,
     OverlayAction? Action)
 {
-    public enum MessageKind { Error, Notice }
+    public enum MessageKind { Error, Notice, Warning }
 }
 
 internal sealed record PersonChoice(Guid Id, string Name);

@@ -1,0 +1,107 @@
+/*
+ * ThemeManager: light or dark, following the Windows app theme. Start puts the fonts, the two
+ * shared styles and the theme's brushes into the application's resources, so every
+ * SetResourceReference to "TextPrimary", "CardBackground" and the rest follows a switch at once.
+ * Changed fires after each switch; Force pins a theme for UI snapshots.
+ */
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Media;
+using Microsoft.Win32;
+
+namespace ZalriRa;
+
+internal static class ThemeManager
+{
+    private const string Personalize = @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
+    private static bool? _forced;
+
+    public static bool IsDark { get; private set; }
+    public static event Action? Changed;
+
+    private static readonly Dictionary<string, (Color Light, Color Dark)> Palette = new()
+    {
+        ["WindowBackground"] = (Color.FromRgb(0xF3, 0xF3, 0xF3), Color.FromRgb(0x20, 0x20, 0x20)),
+        ["CardBackground"] = (Color.FromRgb(0xFF, 0xFF, 0xFF), Color.FromRgb(0x2B, 0x2B, 0x2B)),
+        ["CardBorder"] = (Color.FromRgb(0xE0, 0xE0, 0xE0), Color.FromRgb(0x3A, 0x3A, 0x3A)),
+        ["MenuBackground"] = (Color.FromRgb(0xF9, 0xF9, 0xF9), Color.FromRgb(0x2C, 0x2C, 0x2C)),
+        ["FieldBackground"] = (Color.FromRgb(0xFF, 0xFF, 0xFF), Color.FromRgb(0x1F, 0x1F, 0x1F)),
+        ["TextPrimary"] = (Color.FromRgb(0x1A, 0x1A, 0x1A), Color.FromRgb(0xF2, 0xF2, 0xF2)),
+        ["TextSecondary"] = (Color.FromRgb(0x5C, 0x5C, 0x5C), Color.FromRgb(0xC5, 0xC5, 0xC5)),
+        ["TextTertiary"] = (Color.FromRgb(0x8A, 0x8A, 0x8A), Color.FromRgb(0x9A, 0x9A, 0x9A)),
+        ["Quaternary"] = (Color.FromRgb(0xB8, 0xB8, 0xB8), Color.FromRgb(0x5E, 0x5E, 0x5E)),
+        ["Separator"] = (Color.FromRgb(0xE5, 0xE5, 0xE5), Color.FromRgb(0x3D, 0x3D, 0x3D)),
+        ["Accent"] = (Color.FromRgb(0x00, 0x5F, 0xB8), Color.FromRgb(0x60, 0xCD, 0xFF)),
+    };
+
+    public static void Start()
+    {
+        var resources = Application.Current.Resources;
+        resources["UiFont"] = new FontFamily("Segoe UI Variable Text, Segoe UI");
+        resources["MonoFont"] = new FontFamily("Cascadia Mono, Consolas");
+        resources["SymbolFont"] = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
+        resources["FormField"] = FormField();
+        var separator = new Style(typeof(Separator));
+        separator.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(8, 4, 8, 4)));
+        resources["MenuSeparator"] = separator;
+        Apply();
+        SystemEvents.UserPreferenceChanged += (_, e) =>
+        {
+            if (e.Category == UserPreferenceCategory.General) Application.Current.Dispatcher.BeginInvoke(Apply);
+        };
+    }
+
+    private static Style FormField()
+    {
+        var style = new Style(typeof(TextBox));
+        style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(6, 4, 6, 4)));
+        style.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("FieldBackground")));
+        style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("TextPrimary")));
+        style.Setters.Add(new Setter(Control.BorderBrushProperty, new DynamicResourceExtension("CardBorder")));
+        return style;
+    }
+
+    /// <summary>Pins the theme (UI snapshots draw both).</summary>
+    public static void Force(bool dark)
+    {
+        _forced = dark;
+        Apply();
+    }
+
+    private static void Apply()
+    {
+        var dark = _forced ?? !ReadsLight("AppsUseLightTheme");
+        IsDark = dark;
+        foreach (var (key, colors) in Palette)
+        {
+            var brush = new SolidColorBrush(dark ? colors.Dark : colors.Light);
+            brush.Freeze();
+            Application.Current.Resources[key] = brush;
+        }
+        Changed?.Invoke();
+    }
+
+    public static Color Color(string key) => Palette.TryGetValue(key, out var c) ? (IsDark ? c.Dark : c.Light) : Colors.Transparent;
+
+    public static Brush Brush(string key) => Application.Current.Resources[key] as Brush ?? new SolidColorBrush(Color(key));
+
+    /// <summary>The taskbar follows the system theme, which can differ from the apps' one.</summary>
+    public static bool TaskbarIsDark() => !ReadsLight("SystemUsesLightTheme");
+
+    private static bool ReadsLight(string name) =>
+        Registry.CurrentUser.OpenSubKey(Personalize)?.GetValue(name) is not int light || light != 0;
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
+    private const int DwmwaUseImmersiveDarkMode = 20;
+
+    /// <summary>Gives the window's title bar the current theme.</summary>
+    public static void ApplyTitleBar(Window window)
+    {
+        var hwnd = new WindowInteropHelper(window).Handle;
+        int on = IsDark ? 1 : 0;
+        if (hwnd != 0) DwmSetWindowAttribute(hwnd, DwmwaUseImmersiveDarkMode, ref on, sizeof(int));
+    }
+}
