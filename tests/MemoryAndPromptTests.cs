@@ -1,0 +1,64 @@
+// Tests of the memory store, the prompt and the settings file as the app joins them.
+using ZalriRa.Core;
+
+namespace ZalriRa.Tests;
+
+public class MemoryAndPromptTests
+{
+    static string TempFile(string name) => Path.Combine(Directory.CreateTempSubdirectory("zalrira").FullName, name);
+
+    [Fact]
+    public void Memory_keeps_people_commitments_and_pins_across_a_reload()
+    {
+        var path = TempFile("memory.json");
+        var store = new MemoryStore(path);
+        var anna = store.AddPerson("Anna Novak", ["Ani"]);
+        store.AddCommitment("Send the contract", DateTime.UtcNow.AddDays(1), anna.Id);
+        store.AddPin("Budget is 20k", anna.Id);
+
+        var reloaded = new MemoryStore(path);
+        Assert.Equal("Anna Novak", reloaded.Match("Hi Ani, about Friday")?.Name);
+        Assert.Single(reloaded.CommitmentsFor(anna.Id));
+        Assert.Single(reloaded.PinsFor(anna.Id));
+    }
+
+    [Fact]
+    public void Memory_orders_open_dated_commitments_before_undated_and_done()
+    {
+        var store = new MemoryStore(TempFile("memory.json"));
+        var done = store.AddCommitment("Old one", DateTime.UtcNow.AddDays(-1));
+        store.SetDone(done.Id, true);
+        store.AddCommitment("Someday");
+        store.AddCommitment("Friday", DateTime.UtcNow.AddDays(3));
+        Assert.Equal(["Friday", "Someday", "Old one"], store.Commitments.Select(c => c.Text));
+    }
+
+    [Fact]
+    public void Prompt_carries_dictation_and_context()
+    {
+        var context = ContextPacker.Make("Anna: can we move lunch to Friday?", PackedContext.ContextSource.Screen);
+        var prompt = PromptBuilder.Prompt(new DraftInput
+        {
+            Intent = "say yes, Friday works",
+            Surface = Surface.Chat,
+            AppName = "Chat",
+            WindowTitle = "Anna",
+            UserName = "Jona Rudd",
+            Context = context,
+        });
+        Assert.Contains("say yes, Friday works", prompt.User);
+        Assert.Contains("move lunch to Friday", prompt.User);
+        Assert.False(string.IsNullOrWhiteSpace(prompt.System));
+    }
+
+    [Fact]
+    public void Settings_survive_a_reload_and_a_broken_file_gives_defaults()
+    {
+        var path = TempFile("settings.json");
+        new SettingsStore(path).Update(s => s.Paused = true);
+        Assert.True(new SettingsStore(path).Values.Paused);
+
+        File.WriteAllText(path, "{ not json");
+        Assert.False(new SettingsStore(path).Values.Paused);
+    }
+}
