@@ -169,7 +169,7 @@ internal sealed class DebugWindow : TalkWindow
 
         // Copies the full text report to the clipboard and passes the result of that write to the
         // context packer's NoteOwnChange.
-        var copy = UI.Push("Copy as Text", () => _app.ContextPacker.NoteOwnChange(ClipboardTools.Write(details.Report)));
+        var copy = UI.Push("Copy as Text", () => _app.ContextPacker.NoteOwnChange(ClipboardTools.Write(details.Report), false));
         copy.HorizontalAlignment = HorizontalAlignment.Right;
         // Untitled header section that names the kind and gives the local timestamp to the second.
         sections.Add(UI.Section(null, null,
