@@ -13,8 +13,11 @@ internal sealed class ListeningDebug
 
     public void Show(string person, string thread, string other)
     {
-        _window ??= new ListeningDebugWindow();
-        _window.Closed += (_, _) => _window = null;
+        if (_window is null)
+        {
+            _window = new ListeningDebugWindow();
+            _window.Closed += (_, _) => _window = null;
+        }
         _window.Render(person, thread, other);
         if (!_window.IsVisible) _window.Show();
     }
