@@ -4,6 +4,7 @@
  */
 using System.Runtime.InteropServices;
 using System.Windows;
+using ZalriRa.Core;
 
 namespace ZalriRa;
 
