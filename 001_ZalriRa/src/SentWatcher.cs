@@ -15,7 +15,7 @@ internal sealed class SentWatcher
     private readonly object _gate = new();
     private Func<(ReadStatus status, string text)>? _read;
     private string _draft = "";
-    private string? _last;
+    private string _last = "";
     private DateTime _started;
 
     public Action<string> OnLearn { get; set; } = _ => { };
@@ -37,7 +37,7 @@ internal sealed class SentWatcher
         {
             if (_read is null) return;
             if (status == ReadStatus.Text && text.Trim().Length > 0) _last = text;
-            else if (status == ReadStatus.Gone || (status == ReadStatus.Text && _last is not null))
+            else if (status != ReadStatus.Unreadable)
             {
                 Learn();
                 return;
@@ -58,6 +58,6 @@ internal sealed class SentWatcher
     private void Learn()
     {
         _read = null;
-        if (_last is { } sent && sent.Trim() != _draft.Trim()) OnLearn(sent.Trim());
+        if (_last.Trim() != _draft.Trim()) OnLearn(_last.Trim());
     }
 }
