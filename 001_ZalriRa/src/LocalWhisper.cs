@@ -9,6 +9,7 @@
 using System.Diagnostics;
 using System.IO;
 using Whisper.net;
+using LibraryLoader = Whisper.net.LibraryLoader;
 using ZalriRa.Core;
 
 namespace ZalriRa;
