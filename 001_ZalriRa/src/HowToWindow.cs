@@ -1,0 +1,57 @@
+/*
+ * Builds the two how-to popups: how to get a reply (hold the hotkey, say what to answer, let go)
+ * and how to edit text (select it, hold the edit hotkey, say what to change). Show switches the
+ * open window between the pages; Next leads from the first to the second, and Got it hands off
+ * to the close callback.
+ */
+using System.Windows;
+using ZalriRa.Core;
+
+namespace ZalriRa;
+
+/// <summary>A two-page introduction to replying and editing with the hotkey.</summary>
+sealed class HowToWindow : TalkWindow
+{
+    private readonly SettingsStore _settings;
+    private readonly Action _onClose;
+
+    public HowToWindow(SettingsStore settings, Action onClose) : base("How to use ZalriRa", chromeless: true)
+    {
+        _settings = settings;
+        _onClose = onClose;
+        Width = 420;
+        Height = 300;
+        Show(0);
+    }
+
+    /// <summary>Shows page 0 (reply) or page 1 (edit) in this window.</summary>
+    public void Show(int page)
+    {
+        var hotkey = _settings.Values.Hotkey;
+        var (title, steps) = page == 0
+            ? ("Reply to a conversation", new[]
+            {
+                "Open the conversation and click into the reply field.",
+                $"Hold {hotkey.DisplayName} and say what the reply should say.",
+                "Let go. ZalriRa writes the reply and types it into the field.",
+            })
+            : ("Edit text you wrote", new[]
+            {
+                "Select the text you want to change.",
+                $"Hold {hotkey.EditDisplayName ?? hotkey.DisplayName} and say how to change it.",
+                "Let go. ZalriRa replaces the selection with the new text.",
+            });
+
+        var list = UI.VStack(10, steps.Select((step, i) => (UIElement)UI.Text($"{i + 1}.  {step}", 13)).ToArray());
+        var next = page == 0 ? UI.Push("Next", () => Show(1), true, true) : UI.Push("Got it", _onClose, true, true);
+        next.IsDefault = true;
+        next.HorizontalAlignment = HorizontalAlignment.Right;
+
+        var pageContent = UI.VStack(18,
+            UI.Text(title, 17, FontWeights.SemiBold),
+            list,
+            next);
+        pageContent.Margin = new Thickness(24);
+        Content = pageContent;
+    }
+}
