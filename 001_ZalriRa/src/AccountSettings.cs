@@ -123,7 +123,7 @@ internal sealed class AccountSettings
 			// Business accounts get no upgrade buttons.
 			if (account.Plan != Plan.Business)
 			{
-				var pro = UI.Push("Pro · $5.99/month", () => billing.Subscribe(annual: false), favorite: true);
+				var pro = UI.Push("Pro · $5.99/month", () => billing.Subscribe(annual: false), prominent: true);
 				var yearly = UI.Push("Yearly", () => billing.Subscribe(annual: true));
 				// Both buttons stay disabled while billing is busy; the next Billing.Changed
 				// render brings them back.
@@ -313,7 +313,7 @@ internal sealed class AccountSettings
 			});
 			// The server's returned member list replaces the local one; Run then re-renders.
 			var reset = UI.Push("New Code", () => Run(async () => { members = (await app.Account.NewInviteCode()).Members; }),
-				tip: "The old code stops working.");
+				help: "The old code stops working.");
 			rows.Add(UI.Row("Invite code", UI.HStack(8, value, copy, reset)));
 		}
 
@@ -343,7 +343,7 @@ internal sealed class AccountSettings
 
 		var leave = UI.Push("Leave Team…", async () =>
 		{
-			if (!Alert.Confirm($"Leave {team.Name}?", "Your seat frees up, and you go back to your own plan.", confirm: "Leave Team")) return;
+			if (!Alert.Confirm($"Leave {team.Name}?", "Your seat frees up, and you go back to your own plan.", destructive: "Leave Team")) return;
 			// A null result clears any earlier team error, and a message replaces it.
 			teamProblem = await app.Account.LeaveTeam();
 			Render();

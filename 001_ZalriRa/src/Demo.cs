@@ -65,10 +65,10 @@ internal sealed class Demo
                 ? Color.FromArgb(26, 255, 255, 255) : Color.FromArgb(18, 0, 0, 0)),
             Padding = new Thickness(10, 6, 10, 6),
             HorizontalAlignment = HorizontalAlignment.Left,
-            Child = UI.Text(Incoming, 12, textKey: "TextPrimary"),
+            Child = UI.Text(Incoming, 12, color: "TextPrimary"),
         };
 
-        _field = UI.Text(" ", 12, textKey: "TextPrimary");
+        _field = UI.Text(" ", 12, color: "TextPrimary");
         _caret = new Rectangle { Width = 1.5, Height = 14, Margin = new Thickness(1, 0, 0, 0) };
         _caret.SetResourceReference(Shape.FillProperty, "Accent");
         var writingLine = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -96,9 +96,9 @@ internal sealed class Demo
         foreach (var b in _bars) b.SetResourceReference(Shape.FillProperty, "Accent");
         var bars = new StackPanel { Orientation = Orientation.Horizontal, Width = 22, Height = 16 };
         foreach (var b in _bars) bars.Children.Add(b);
-        _words = UI.Text("Listening…", 11, textKey: "TextSecondary");
+        _words = UI.Text("Listening…", 11, color: "TextSecondary");
         _spinner = OverlayView.Spinner(12);
-        _drafting = UI.Text(edit ? "Editing…" : "Drafting…", 11, textKey: "TextSecondary");
+        _drafting = UI.Text(edit ? "Editing…" : "Drafting…", 11, color: "TextSecondary");
         _bubbleContent = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
 
         // The badge is added before the bars, so it sits at the pill's left edge and stays visible

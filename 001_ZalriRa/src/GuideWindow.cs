@@ -285,7 +285,7 @@ internal sealed class OnboardingWindow : TalkWindow
 
         // The button is recreated on each Render, so _continue must be reassigned here for Update
         // to reach the current one.
-        _continue = UI.Push(ButtonTitle, Submit, accent: true, internalFocus: true);
+        _continue = UI.Push(ButtonTitle, Submit, prominent: true, large: true);
         _continue.IsDefault = true;
 
         var bar = new DockPanel { Margin = new Thickness(20, 4, 20, 20), LastChildFill = true };

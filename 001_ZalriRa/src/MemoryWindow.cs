@@ -61,7 +61,7 @@ internal sealed class MemoryWindow : TalkWindow
     private bool _suspend;
 
     public MemoryWindow(MemoryStore memory)
-        : base("ZalriRa Memory", darkTitleBar: false, growPanel: true)
+        : base("ZalriRa Memory", resizable: true)
     {
         _memory = memory;
         Width = 760;
@@ -82,7 +82,7 @@ internal sealed class MemoryWindow : TalkWindow
         header.Children.Add(search);
         header.Children.Add(_segments);
 
-        _wipe = UI.Push("Wipe All…", Wipe, highlighted: false, disabled: false, danger: true);
+        _wipe = UI.Push("Wipe All…", Wipe, destructive: true);
         Button export = UI.Push("Export…", Export);
         TextBlock footer = UI.Text($"Stored only on this PC, in {Path.Combine("%APPDATA%", "ZalriRa", "memory.json")}.",
             12, color: "TextSecondary");
@@ -335,7 +335,7 @@ internal sealed class MemoryWindow : TalkWindow
             Render();
         }
 
-        Button save = UI.Push("Save", Save, highlighted: true);
+        Button save = UI.Push("Save", Save, prominent: true);
         // Marked as default so Enter in the single-line fields triggers Save.
         save.IsDefault = true;
         void UpdateSave() => save.IsEnabled = Changed() && !Txt.IsBlank(name);
@@ -352,7 +352,7 @@ internal sealed class MemoryWindow : TalkWindow
         List<Person> others = _memory.People.Where(p => p.Id != person.Id).ToList();
         if (others.Count > 0)
         {
-            merge = UI.Push("Merge Into…", () => { }, tooltip: "Combine this card with another one: names, emails, notes, commitments and pins move over.");
+            merge = UI.Push("Merge Into…", () => { }, help: "Combine this card with another one: names, emails, notes, commitments and pins move over.");
             merge.Click += (_, _) =>
             {
                 ContextMenu menu = new() { PlacementTarget = merge, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
@@ -375,7 +375,7 @@ internal sealed class MemoryWindow : TalkWindow
             _memory.DeletePerson(person.Id);
             _selectedPerson = null;
             Render();
-        }, danger: true);
+        }, destructive: true);
         DockPanel lastRow = new();
         DockPanel.SetDock(delete, Dock.Right);
         lastRow.Children.Add(delete);

@@ -169,8 +169,8 @@ sealed class OverlayView
 		{
 			UI.Symbol("\uEC61", 15, "Green"),
 			Fitting(_model.InsertedNote ?? "Inserted. Review it, then press Send.", 13, lines: 2, maxWidth: 340),
-			_model.EditedOriginal is null ? null : Small(UI.Push("Undo", _model.OnUndoEdit, toolTip: "Put the original text back (the same as Ctrl+Z in the app)")),
-			_model.EditedOriginal is null ? null : Small(UI.Push("Copy Original", _model.OnCopyOriginal, toolTip: "Copy the text as it was before the edit")),
+			_model.EditedOriginal is null ? null : Small(UI.Push("Undo", _model.OnUndoEdit, help: "Put the original text back (the same as Ctrl+Z in the app)")),
+			_model.EditedOriginal is null ? null : Small(UI.Push("Copy Original", _model.OnCopyOriginal, help: "Copy the text as it was before the edit")),
 			_model.ShowsDetailsButton ? DetailsButton() : null,
 			(_model.Offers.Count > 0 || _model.EditedOriginal is not null) ? Margined(CloseButton(), 8) : null,
 		};
@@ -254,7 +254,7 @@ sealed class OverlayView
 				13, FontWeights.Medium, lines: 2, maxWidth: 320)));
 
 		var actions = UI.HStack(8,
-			Small(UI.Push("Insert", _model.OnInsertPending, primary: true)),
+			Small(UI.Push("Insert", _model.OnInsertPending, prominent: true)),
 			Small(UI.Push("Copy", _model.OnCopyPending)));
 		var card = UI.VStack(8, content,
 			_model.PendingDraft is null ? null : Fitting(_model.PendingDraft, 12, lines: 3, maxWidth: 380, secondary: true),
@@ -274,7 +274,7 @@ sealed class OverlayView
 		// The same Subscribe instance supplies the button's title and is the action passed to
 		// OnAction.
 		var upgrade = new OverlayAction.Subscribe();
-		return UI.HStack(10, text, Small(UI.Push(upgrade.Title, () => _model.OnAction(upgrade), primary: true)), CloseButton());
+		return UI.HStack(10, text, Small(UI.Push(upgrade.Title, () => _model.OnAction(upgrade), prominent: true)), CloseButton());
 	}
 
 	private UIElement MessageRow(OverlayMessage message)
@@ -286,7 +286,7 @@ sealed class OverlayView
 			Fitting(message.Title, 13, FontWeights.Medium, lines: 2, maxWidth: 280),
 			message.Detail is null ? null : Fitting(message.Detail, 12, lines: 4, maxWidth: 280, secondary: true));
 		var row = UI.HStack(10, icon, text,
-			message.Action is { } action ? Small(UI.Push(action.Title, () => _model.OnAction(action), primary: true)) : null,
+			message.Action is { } action ? Small(UI.Push(action.Title, () => _model.OnAction(action), prominent: true)) : null,
 			_model.ShowsDetailsButton ? DetailsButton() : null,
 			CloseButton());
 
@@ -344,7 +344,7 @@ sealed class OverlayView
 
 		if (_model.ContextBadge is { } context)
 		{
-			var badge = UI.Badge(_model.ContextEnabled ? context : "No context", "\uE8BD", muted: !_model.ContextEnabled);
+			var badge = UI.Badge(_model.ContextEnabled ? context : "No context", "\uE8BD", dimmed: !_model.ContextEnabled);
 			Add(UI.Plain(badge, _model.OnToggleContext,
 				_model.ContextEnabled ? $"Using your {context.ToLowerInvariant()} as the thread. Click to leave it out." : $"Click to use your {context.ToLowerInvariant()} again."));
 		}
@@ -354,7 +354,7 @@ sealed class OverlayView
 		// plain tag that cannot be clicked.
 		if (_model.PersonChoices.Count > 0)
 		{
-			var badge = UI.Badge(_model.PersonBadge ?? "Who?", "\uE77B", muted: _model.PersonBadge is null);
+			var badge = UI.Badge(_model.PersonBadge ?? "Who?", "\uE77B", dimmed: _model.PersonBadge is null);
 			var button = UI.Plain(badge, () => { },
 				_model.PersonBadge is { } who
 					? $"Using your notes about {who}. Click to pick someone else."

@@ -74,7 +74,7 @@ internal sealed class PermissionsSection
             _status.Content = UI.Push(access == SpeechCapture.MicrophoneAccess.NoDevice ? "Sound Settings…" : "Open Settings…",
                 () => Browser.Open(access == SpeechCapture.MicrophoneAccess.NoDevice
                     ? "ms-settings:sound"
-                    : "ms-settings:privacy-microphone"), primary: true);
+                    : "ms-settings:privacy-microphone"), prominent: true);
         }
         // The event is raised on the dispatcher thread, because DispatcherTimer ticks run there.
         Changed?.Invoke(granted);

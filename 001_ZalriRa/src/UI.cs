@@ -26,12 +26,12 @@ internal static class UI
     public static Brush Res(string name) => (Brush)Application.Current.Resources[name];
 
     /// <summary>
-    /// brush is a resource key, not a color. With wrap on, text breaks into lines and is never
+    /// color is a resource key, not a color value. With wrap on, text breaks into lines and is never
     /// trimmed. With wrap off, it stays on one line and is cut with an ellipsis once maxWidth or
     /// the available space runs out.
     /// </summary>
     public static TextBlock Text(string text, double size = 13, FontWeight? weight = null,
-        string brush = "TextPrimary", bool wrap = true, double maxWidth = double.PositiveInfinity,
+        string color = "TextPrimary", bool wrap = true, double maxWidth = double.PositiveInfinity,
         TextAlignment align = TextAlignment.Left) =>
         new TextBlock
         {
@@ -40,7 +40,7 @@ internal static class UI
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
             TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
             MaxWidth = maxWidth, TextAlignment = align,
-        }.Bind(TextBlock.ForegroundProperty, brush);
+        }.Bind(TextBlock.ForegroundProperty, color);
 
     public static TextBlock Secondary(string text, double size = 12, bool wrap = true) =>
         Text(text, size, null, "TextSecondary", wrap);
@@ -54,9 +54,9 @@ internal static class UI
         }.Bind(TextBlock.ForegroundProperty, brush);
 
     /// <summary>A glyph followed by a single line of text.</summary>
-    public static StackPanel Label(string title, string glyph, double size = 13, string brush = "TextPrimary",
-        string glyphBrush = "TextSecondary") =>
-        HStack(6, Symbol(glyph, size, glyphBrush), Text(title, size, null, brush, false));
+    public static StackPanel Label(string title, string glyph, double size = 13, string color = "TextPrimary",
+        string iconColor = "TextSecondary") =>
+        HStack(6, Symbol(glyph, size, iconColor), Text(title, size, null, color, false));
 
     /// <summary>
     /// Glyph strings for the SymbolFont resource, passed to Symbol, Label and Badge.
@@ -97,7 +97,7 @@ internal static class UI
     }
 
     /// <summary>App icon.</summary>
-    public static Image AppIcon(double size) => new()
+    public static Image AppIcon(double size = 64) => new()
     {
         Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/AppIcon256.png")),
         Width = size, Height = size,
@@ -148,7 +148,7 @@ internal static class UI
     /// Read-only row: the value is right-aligned in the secondary brush.
     /// </summary>
     public static Grid Value(string label, string value) =>
-        Row(label, UI.Text(value, 13, brush: "TextSecondary", align: TextAlignment.Right)
+        Row(label, UI.Text(value, 13, color: "TextSecondary", align: TextAlignment.Right)
            .With(t => t.HorizontalAlignment = HorizontalAlignment.Right));
 
     /// <summary>
@@ -213,9 +213,10 @@ internal static class UI
     /// <summary>
     /// For a ready-made footer such as formatted text. The (string?)null cast selects the string
     /// overload, which builds the section without a footer; this TextBlock is then appended with
-    /// the same inset the string footer gets, replacing its own margin.
+    /// the same inset the string footer gets, replacing its own margin. Being generic, this overload
+    /// takes no bare null footer, which therefore goes to the string overload.
     /// </summary>
-    public static StackPanel Section(string? header, TextBlock footer, params UIElement?[] rows)
+    public static StackPanel Section<T>(string? header, T footer, params UIElement?[] rows) where T : TextBlock
     {
         var s = Section(header, (string?)null, rows);
         footer.Margin = new Thickness(10, 6, 10, 0);
