@@ -197,7 +197,7 @@ internal sealed class AccountSettings
 	{
 		if (!Alert.Confirm("Delete your ZalriRa account?",
 			"Any subscription is canceled now, and your account is erased. Memory and style on this PC stay.",
-			confirm: "Delete Account")) return;
+			destructive: "Delete Account")) return;
 
 		var error = await app.Account.DeleteAccount();
 		// On failure the panel stays, with the error in the status line.

@@ -16,7 +16,7 @@ internal sealed class Billing(AccountStore account)
 
     public event Action? Changed;
 
-    public Task Subscribe(bool yearly) => Open(() => account.CheckoutLink(yearly));
+    public Task Subscribe(bool annual) => Open(() => account.CheckoutLink(annual));
 
     public Task StartTeam(int seats, string name) => Open(() => account.TeamCheckoutLink(seats, name));
 

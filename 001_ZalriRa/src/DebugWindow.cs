@@ -198,7 +198,7 @@ internal sealed class DebugWindow : TalkWindow
         {
             // Live conversations get a different glyph and a green tint. All others use the
             // secondary colour.
-            var live = conversation.Status == DraftDetails.ConversationStatus.Live;
+            var live = conversation.Status == DraftDetails.ConversationStatus.Found;
             sections.Add(UI.Section("Thread or chat history", null,
                 UI.HStack(8, UI.Symbol(live ? "\uEC61" : "\uEA3A", 13, live ? "Green" : "TextSecondary"), UI.Text(conversation.Summary, 13, null, "TextPrimary", true)),
                 conversation.Elements is { } elements && conversation.ReadMilliseconds is { } readMs

@@ -121,7 +121,7 @@ internal sealed class GeneralSettings
 
     private static UIElement Problem(string text) =>
         UI.HStack(6, UI.Symbol("\uE7BA", 12, "Orange"),
-            UI.Text(text, 12, color: "Orange", wrap: true, alignment: TextAlignment.Left));
+            UI.Text(text, 12, color: "Orange", wrap: true, align: TextAlignment.Left));
 
     private void RenderWhisper()
     {
@@ -174,7 +174,7 @@ internal sealed class GeneralSettings
         var picker = UI.Picker(new[]
         {
             (HotkeyNames.DisplayName(ModifierKey.Control), ModifierKey.Control.ToString()),
-            (HotkeyNames.DisplayName(ModifierKey.Alt), ModifierKey.Alt.ToString()),
+            (HotkeyNames.DisplayName(ModifierKey.RightAlt), ModifierKey.RightAlt.ToString()),
             ("Key combination…", "combo")
         }, mod, value =>
         {
@@ -284,7 +284,7 @@ internal sealed class GeneralSettings
         }
 
         var mods = Mods.None;
-        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) mods |= Mods.Control;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) mods |= Mods.Ctrl;
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) mods |= Mods.Alt;
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) mods |= Mods.Shift;
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Windows)) mods |= Mods.Win;

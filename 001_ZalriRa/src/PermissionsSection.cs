@@ -26,7 +26,7 @@ internal sealed class PermissionsSection
     public PermissionsSection()
     {
         var text = UI.VStack(1,
-            UI.Text("Microphone", 13, color: "TextPrimary", wrap: true, alignment: TextAlignment.Left),
+            UI.Text("Microphone", 13, color: "TextPrimary", wrap: true, align: TextAlignment.Left),
             UI.Secondary("Hears you while you hold the key.", 11, true));
 
         // The icon and status columns size to their content, and the text column takes the

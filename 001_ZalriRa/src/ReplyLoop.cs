@@ -329,7 +329,7 @@ internal sealed class ReplyLoop
         // The debug record exists only while the debug window is on. Every Record method returns
         // early when it is null.
         if (_app.ShowsDebugWindow)
-            _record = new DraftDetails { Kind = edit ? DraftDetails.DetailsKind.Edit : DraftDetails.DetailsKind.Draft };
+            _record = new DraftDetails { Kind = edit ? DraftDetails.DetailsKind.Edit : DraftDetails.DetailsKind.Reply };
 
         // The Listening phase keeps the starting press so TriggerLogic can recognise its release.
         _phase = new TriggerLogic.Phase.Listening(mode, press);
@@ -805,7 +805,7 @@ internal sealed class ReplyLoop
                 }
 
                 // A selection packed as context before the switch is the edit's target now.
-                if (_packedContext?.Source == PackedContext.ContextSource.UserSelection)
+                if (_packedContext?.Source == PackedContext.ContextSource.Selection)
                     await GatherContext(_target, token);
                 if (token.IsCancellationRequested) return;
             }
@@ -1002,7 +1002,7 @@ internal sealed class ReplyLoop
         }
 
         // When the selection was the context, the insert must not overwrite it.
-        var protect = input.Context?.Source == PackedContext.ContextSource.UserSelection
+        var protect = input.Context?.Source == PackedContext.ContextSource.Selection
                       && _target?.Editable == FocusSnapshot.Editability.Editable;
         // The expected process comes from the focus read, and is null when nothing had focus.
         await Insert(draft, _target?.Pid, protect, token);
@@ -1454,12 +1454,12 @@ internal sealed class ReplyLoop
         var info = packed is not null
             ? new DraftDetails.ConversationInfo
             {
-                Status = DraftDetails.ConversationStatus.Read,
+                Status = DraftDetails.ConversationStatus.Found,
                 Note = "",
                 Source = packed.Source switch
                 {
-                    PackedContext.ContextSource.UserSelection => "your selection",
-                    PackedContext.ContextSource.UIAutomation => "read from the screen",
+                    PackedContext.ContextSource.Selection => "your selection",
+                    PackedContext.ContextSource.Screen => "read from the screen",
                     _ => "text you copied",
                 },
                 Characters = Txt.Len(packed.Text),
@@ -1476,7 +1476,7 @@ internal sealed class ReplyLoop
                 }
                 : new DraftDetails.ConversationInfo
                 {
-                    Status = DraftDetails.ConversationStatus.TooSmall,
+                    Status = DraftDetails.ConversationStatus.TooLittle,
                     Note = "Read the screen but found less than 120 characters around the field, so no thread was sent.",
                 };
 
@@ -1545,7 +1545,7 @@ internal sealed class ReplyLoop
             _record = _record with { Recipient = new DraftDetails.RecipientInfo { How = "You chose No Person Card" } };
         }
 
-        var composed = input.Context is not null || _record.Conversation?.Status != DraftDetails.ConversationStatus.Read;
+        var composed = input.Context is not null || _record.Conversation?.Status != DraftDetails.ConversationStatus.Found;
         if (_record.Conversation is not null)
             _record = _record with { Conversation = _record.Conversation with { Sent = composed } };
 

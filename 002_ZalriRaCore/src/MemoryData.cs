@@ -11,6 +11,9 @@ public sealed class MemoryData
     public List<Person> People { get; set; } = [];
     public List<Commitment> Commitments { get; set; } = [];
     public List<Pin> Pins { get; set; } = [];
+
+    /// <summary>No people, commitments or pins.</summary>
+    public bool IsEmpty => People.Count == 0 && Commitments.Count == 0 && Pins.Count == 0;
 }
 
 /// <summary>Someone the user writes to: a name, other names and addresses they go by, and notes.</summary>

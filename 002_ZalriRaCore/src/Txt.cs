@@ -31,7 +31,7 @@ public static class Txt
     /// <summary>Whitespace trimmed at both ends; null becomes empty.</summary>
     public static string Trim(string? text) => text?.Trim() ?? "";
 
-    public static bool IsBlank(string? text) => string.IsNullOrWhiteSpace(text);
+    public static bool IsBlank(this string? text) => string.IsNullOrWhiteSpace(text);
 
     /// <summary>The first text element upper-cased.</summary>
     public static string CapitalizeFirst(string text)
