@@ -66,14 +66,10 @@ public sealed class DraftServer : IDisposable
 
     static Reply Ok(object body) => new(200, body);
 
-    static Reply Error(int status, string code, string message, object? extra = null)
-    {
-        var body = new JsonObject { ["error"] = code, ["message"] = message };
-        if (extra is not null)
-            foreach (var (key, value) in JsonSerializer.SerializeToNode(extra, Json.Options)!.AsObject().ToList())
-                body[key] = value?.DeepClone();
-        return new(status, body);
-    }
+    /// <summary>The error body ServerError.Decode reads; limit and entitlement ride along for a 402.</summary>
+    static Reply Error(int status, string code, string message,
+        ServerError.LimitInfo? limit = null, Entitlement? entitlement = null) =>
+        new(status, new { error = code, message, limit, entitlement });
 
     static readonly Reply Unauthorized = Error(401, "unauthorized", "Your session has ended. Sign in again.");
     static readonly Reply NoPayment = Error(503, "payment_unavailable", "Payment is not available here.");
@@ -162,14 +158,14 @@ public sealed class DraftServer : IDisposable
 
     Reply Draft(User user, string prompt, int maxTokens)
     {
-        Roll(user);
+        var entitlement = EntitlementOf(user);
         if (user.Day >= DayLimit || user.Month >= MonthLimit)
         {
             var (kind, limit, resets) = user.Day >= DayLimit
-                ? ("today", DayLimit, Seconds(user.UsageDay.AddDays(1)))
-                : ("month", MonthLimit, Seconds(user.UsageMonth.AddMonths(1)));
+                ? ("today", DayLimit, entitlement.ResetTimes.Day)
+                : ("month", MonthLimit, entitlement.ResetTimes.Month);
             return Error(402, "limit", "You've used the free plan's drafts for now.",
-                new { limit = new ServerError.LimitInfo { Kind = kind, Limit = limit, Resets = resets }, entitlement = EntitlementOf(user) });
+                new ServerError.LimitInfo { Kind = kind, Limit = limit, Resets = resets }, entitlement);
         }
         user.Day++;
         user.Month++;
