@@ -1,6 +1,7 @@
 /*
- * ThemeManager: light or dark, following the Windows app theme. Start puts the fonts, the two
- * shared styles and the theme's brushes into the application's resources, so every
+ * ThemeManager: light or dark, following the Windows app theme. Start puts the fonts, the shared
+ * styles (fields, separators, buttons, switches, segments) and the theme's brushes into the
+ * application's resources, so every
  * SetResourceReference to "TextPrimary", "CardBackground" and the rest follows a switch at once.
  * Changed fires after each switch; Force pins a theme for UI snapshots.
  */
@@ -8,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using System.Windows.Markup;
 using System.Windows.Media;
 using static System.Windows.Media.Color;
 using Microsoft.Win32;
@@ -35,7 +37,115 @@ internal static class ThemeManager
         ["Quaternary"] = (FromRgb(0xB8, 0xB8, 0xB8), FromRgb(0x5E, 0x5E, 0x5E)),
         ["Separator"] = (FromRgb(0xE5, 0xE5, 0xE5), FromRgb(0x3D, 0x3D, 0x3D)),
         ["Accent"] = (FromRgb(0x00, 0x5F, 0xB8), FromRgb(0x60, 0xCD, 0xFF)),
+        ["OnAccent"] = (FromRgb(0xFF, 0xFF, 0xFF), FromRgb(0x00, 0x00, 0x00)),
+        ["Green"] = (FromRgb(0x0F, 0x7B, 0x0F), FromRgb(0x6C, 0xCB, 0x5F)),
+        ["Orange"] = (FromRgb(0xBC, 0x5B, 0x00), FromRgb(0xFF, 0xA4, 0x4F)),
+        ["Red"] = (FromRgb(0xC4, 0x2B, 0x1C), FromRgb(0xFF, 0x99, 0xA4)),
     };
+
+    // The buttons, the on/off switch and the segments of a segmented picker; colours follow the
+    // palette through DynamicResource.
+    private const string Controls = """
+        <ResourceDictionary xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation"
+                            xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml">
+          <Style x:Key="PlainButton" TargetType="Button">
+            <Setter Property="Background" Value="Transparent"/>
+            <Setter Property="Foreground" Value="{DynamicResource TextPrimary}"/>
+            <Setter Property="Cursor" Value="Hand"/>
+            <Setter Property="Template">
+              <Setter.Value>
+                <ControlTemplate TargetType="Button">
+                  <Border Background="{TemplateBinding Background}" Padding="{TemplateBinding Padding}">
+                    <ContentPresenter HorizontalAlignment="Center" VerticalAlignment="Center"/>
+                  </Border>
+                </ControlTemplate>
+              </Setter.Value>
+            </Setter>
+          </Style>
+          <Style x:Key="PushButton" TargetType="Button">
+            <Setter Property="Background" Value="{DynamicResource CardBackground}"/>
+            <Setter Property="BorderBrush" Value="{DynamicResource CardBorder}"/>
+            <Setter Property="Foreground" Value="{DynamicResource TextPrimary}"/>
+            <Setter Property="Padding" Value="12,4"/>
+            <Setter Property="FontSize" Value="13"/>
+            <Setter Property="Template">
+              <Setter.Value>
+                <ControlTemplate TargetType="Button">
+                  <Border x:Name="Face" CornerRadius="4" BorderThickness="1" Background="{TemplateBinding Background}"
+                          BorderBrush="{TemplateBinding BorderBrush}" Padding="{TemplateBinding Padding}">
+                    <ContentPresenter HorizontalAlignment="Center" VerticalAlignment="Center"/>
+                  </Border>
+                  <ControlTemplate.Triggers>
+                    <Trigger Property="IsMouseOver" Value="True"><Setter TargetName="Face" Property="Opacity" Value="0.85"/></Trigger>
+                    <Trigger Property="IsPressed" Value="True"><Setter TargetName="Face" Property="Opacity" Value="0.7"/></Trigger>
+                    <Trigger Property="IsEnabled" Value="False"><Setter TargetName="Face" Property="Opacity" Value="0.45"/></Trigger>
+                  </ControlTemplate.Triggers>
+                </ControlTemplate>
+              </Setter.Value>
+            </Setter>
+          </Style>
+          <Style x:Key="ProminentButton" TargetType="Button" BasedOn="{StaticResource PushButton}">
+            <Setter Property="Background" Value="{DynamicResource Accent}"/>
+            <Setter Property="BorderBrush" Value="{DynamicResource Accent}"/>
+            <Setter Property="Foreground" Value="{DynamicResource OnAccent}"/>
+          </Style>
+          <Style x:Key="LinkButton" TargetType="Button">
+            <Setter Property="Foreground" Value="{DynamicResource Accent}"/>
+            <Setter Property="Cursor" Value="Hand"/>
+            <Setter Property="Template">
+              <Setter.Value>
+                <ControlTemplate TargetType="Button">
+                  <TextBlock x:Name="Label" Text="{Binding Content, RelativeSource={RelativeSource TemplatedParent}}"/>
+                  <ControlTemplate.Triggers>
+                    <Trigger Property="IsMouseOver" Value="True"><Setter TargetName="Label" Property="TextDecorations" Value="Underline"/></Trigger>
+                  </ControlTemplate.Triggers>
+                </ControlTemplate>
+              </Setter.Value>
+            </Setter>
+          </Style>
+          <Style x:Key="Switch" TargetType="ToggleButton">
+            <Setter Property="Cursor" Value="Hand"/>
+            <Setter Property="Template">
+              <Setter.Value>
+                <ControlTemplate TargetType="ToggleButton">
+                  <Border x:Name="Track" Width="40" Height="20" CornerRadius="10" BorderThickness="1"
+                          Background="Transparent" BorderBrush="{DynamicResource TextSecondary}">
+                    <Ellipse x:Name="Knob" Width="12" Height="12" Margin="4,0" HorizontalAlignment="Left"
+                             Fill="{DynamicResource TextSecondary}"/>
+                  </Border>
+                  <ControlTemplate.Triggers>
+                    <Trigger Property="IsChecked" Value="True">
+                      <Setter TargetName="Track" Property="Background" Value="{DynamicResource Accent}"/>
+                      <Setter TargetName="Track" Property="BorderBrush" Value="{DynamicResource Accent}"/>
+                      <Setter TargetName="Knob" Property="HorizontalAlignment" Value="Right"/>
+                      <Setter TargetName="Knob" Property="Fill" Value="{DynamicResource OnAccent}"/>
+                    </Trigger>
+                    <Trigger Property="IsEnabled" Value="False"><Setter TargetName="Track" Property="Opacity" Value="0.45"/></Trigger>
+                  </ControlTemplate.Triggers>
+                </ControlTemplate>
+              </Setter.Value>
+            </Setter>
+          </Style>
+          <Style x:Key="Segment" TargetType="RadioButton">
+            <Setter Property="Foreground" Value="{DynamicResource TextPrimary}"/>
+            <Setter Property="Cursor" Value="Hand"/>
+            <Setter Property="Template">
+              <Setter.Value>
+                <ControlTemplate TargetType="RadioButton">
+                  <Border x:Name="Face" CornerRadius="5" Padding="10,3" Background="Transparent">
+                    <ContentPresenter HorizontalAlignment="Center" VerticalAlignment="Center"/>
+                  </Border>
+                  <ControlTemplate.Triggers>
+                    <Trigger Property="IsChecked" Value="True">
+                      <Setter TargetName="Face" Property="Background" Value="{DynamicResource CardBackground}"/>
+                    </Trigger>
+                  </ControlTemplate.Triggers>
+                </ControlTemplate>
+              </Setter.Value>
+            </Setter>
+          </Style>
+        </ResourceDictionary>
+        """;
 
     public static void Start()
     {
@@ -47,6 +157,7 @@ internal static class ThemeManager
         var separator = new Style(typeof(Separator));
         separator.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(8, 4, 8, 4)));
         resources["MenuSeparator"] = separator;
+        resources.MergedDictionaries.Add((ResourceDictionary)XamlReader.Parse(Controls));
         Apply();
         SystemEvents.UserPreferenceChanged += (_, e) =>
         {
