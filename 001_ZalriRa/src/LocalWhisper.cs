@@ -147,34 +147,24 @@ internal sealed class LocalWhisper
         }
     }
 
-    static WhisperFactory LoadWith(LibraryLoader.RuntimeLibrary library, bool gpu)
+    static WhisperFactory LoadWith(bool gpu)
     {
-        // Sets the global runtime order to this single library, so each attempt is forced onto
-        // exactly one backend.
-        LibraryLoader.RuntimeOptions.RuntimeLibraryOrder = [library];
+        // Whisper.net loads its native library once per process and keeps the result, failure
+        // included, so one load gets the whole order: Vulkan and then the processor, or the
+        // processor alone.
+        LibraryLoader.RuntimeOptions.RuntimeLibraryOrder = gpu
+            ? [LibraryLoader.RuntimeLibrary.Vulkan, LibraryLoader.RuntimeLibrary.Cpu]
+            : [LibraryLoader.RuntimeLibrary.Cpu];
         return WhisperFactory.FromPath(ModelPath, new WhisperFactoryOptions { UseGpu = gpu });
     }
 
     WhisperFactory Load()
     {
-        // Any value of this switch, even an empty one, skips the graphics card.
-        if (Build.Switch("ZALRIRA_WHISPER_CPU") is null)
-        {
-            try
-            {
-                var factory = LoadWith(LibraryLoader.RuntimeLibrary.Vulkan, gpu: true);
-                Engine = "Vulkan";
-                return factory;
-            }
-            catch (Exception e)
-            {
-                // Any Vulkan load error falls through to the processor. A processor load error is
-                // not caught here, so Setup reports it as Failed.
-                Log.Speech.Info("Whisper on the graphics card didn't load (" + e.Message + "); using the processor");
-            }
-        }
-        Engine = "CPU";
-        return LoadWith(LibraryLoader.RuntimeLibrary.Cpu, gpu: false);
+        // Any value of this switch, even an empty one, skips the graphics card. A load error is
+        // not caught here, so Setup reports it as Failed.
+        var factory = LoadWith(gpu: Build.Switch("ZALRIRA_WHISPER_CPU") is null);
+        Engine = LibraryLoader.RuntimeOptions.LoadedLibrary?.ToString();
+        return factory;
     }
 
     async Task Warm()
