@@ -53,7 +53,7 @@ internal sealed class FieldInserter
         LastLineBreaks = null;
         var window = Win32.GetForegroundWindow();
         if (window == 0 || Win32.KeyboardFocus(window) == 0) return new Outcome.NeedsTarget(PendingReason.NoField);
-        var pid = Win32.ProcessId(window);
+        var pid = ProcessOf(window);
         if (pid == Environment.ProcessId) return new Outcome.NeedsTarget(PendingReason.NoField);
         if (expectedPid is { } expected && pid != expected) return new Outcome.NeedsTarget(PendingReason.OtherApp);
 
@@ -69,20 +69,22 @@ internal sealed class FieldInserter
     public async Task<Outcome> Replace(string original, string text, EditRequest.EditScope scope, uint? pid)
     {
         var window = Win32.GetForegroundWindow();
-        if (pid is { } expected && Win32.ProcessId(window) != expected) return new Outcome.NeedsTarget(PendingReason.OtherApp);
-        if (Focused(Win32.ProcessId(window)) is not { } field) return new Outcome.NeedsTarget(PendingReason.NoField);
+        if (pid is { } expected && ProcessOf(window) != expected) return new Outcome.NeedsTarget(PendingReason.OtherApp);
+        if (Focused(ProcessOf(window)) is not { } field) return new Outcome.NeedsTarget(PendingReason.NoField);
 
         if (scope == EditRequest.EditScope.Selection)
         {
             // The selection must still be the text the edit was made from.
-            if (!ReplyRules.SameText(Uia.Selection(field)?.Replace("\r\n", "\n"), original))
+            if (Uia.Selection(field) is not { } selected || !ReplyRules.SameText(selected.Replace("\r\n", "\n"), original))
                 return new Outcome.NeedsTarget(PendingReason.TargetChanged);
         }
         else
         {
             // The whole message is selected by finding it in the field, so a quote or signature
-            // below it stays.
-            var range = Uia.Text(field)?.DocumentRange.FindText(original, 0, 0);
+            // below it stays. The original's line breaks are \n; the field may report \r\n or \r.
+            var current = Read(field) ?? "";
+            var breaks = current.Contains("\r\n") ? "\r\n" : current.Contains('\r') ? "\r" : "\n";
+            var range = Uia.Text(field)?.DocumentRange.FindText(original.Replace("\n", breaks), 0, 0);
             if (range is null) return new Outcome.NeedsTarget(PendingReason.TargetChanged);
             range.Select();
         }
@@ -154,6 +156,14 @@ internal sealed class FieldInserter
     {
         try { return field is null ? null : Uia.FieldText(field); }
         catch { return null; }
+    }
+
+    /// <summary>The focused element's process, read as FocusInspector records it (a hosted app's
+    /// own, not its frame's), else the window's.</summary>
+    private static uint ProcessOf(nint window)
+    {
+        try { return Uia.Automation.GetFocusedElement() is { } element ? (uint)element.CurrentProcessId : Win32.ProcessId(window); }
+        catch { return Win32.ProcessId(window); }
     }
 
     /// <summary>The focused element when it belongs to this process.</summary>
