@@ -34,6 +34,20 @@ public class MemoryAndPromptTests
     }
 
     [Fact]
+    public void Memory_names_match_in_any_letter_case()
+    {
+        var store = new MemoryStore(TempFile("memory.json"));
+        var marta = store.AddPerson("Marta Silva");
+        store.AddCommitment("Send the deck", null, marta.Id);
+        Assert.Single(store.Search("marta").Commitments);
+        Assert.Equal("Marta Silva", store.Match("thanks marta silva")?.Name);
+
+        var thread = ContextPacker.Make("From: Dan Reyes <dan@example.com>\nTo: ana kovač\n\nLunch on Friday?", PackedContext.ContextSource.Screen);
+        var offers = new ConfirmSaveFlow(store).Offers("say yes", "Sure.", thread, null, "t", ownName: "Ana Kovač");
+        Assert.DoesNotContain(offers, o => o.Kind is SaveOffer.PersonOffer { Name: "ana kovač" });
+    }
+
+    [Fact]
     public void Prompt_carries_dictation_and_context()
     {
         var context = ContextPacker.Make("Anna: can we move lunch to Friday?", PackedContext.ContextSource.Screen);

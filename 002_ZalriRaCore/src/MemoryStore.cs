@@ -342,8 +342,8 @@ public sealed class MemoryStore
         Changed?.Invoke();
     }
 
-    /// <summary>Accents stripped — "José" and "jose" match, "Müller" and "muller" match.</summary>
-    public static string Fold(string text) => Txt.FoldDiacritics(text);
+    /// <summary>Accents and case stripped — "José" and "jose" match, "Müller" and "muller" match.</summary>
+    public static string Fold(string text) => Txt.FoldDiacritics(text).ToLowerInvariant();
 
     /// <summary>
     /// Lists built by Search, in the same orders as the People, Commitments and Pins views.
