@@ -2,10 +2,13 @@
  * Builds the two how-to popups: how to get a reply (hold the hotkey, say what to answer, let go)
  * and how to edit text (select it, hold the edit hotkey, say what to change). Show switches the
  * open window between the pages; Next leads from the first to the second, and Got it hands off
- * to the close callback.
+ * to the close callback. Each page shows its looping demo card and the hotkey's keyboard diagram
+ * above the steps, driven by one timer while the window is open.
  */
 using System.Windows;
+using System.Windows.Threading;
 using ZalriRa.Core;
+using ZalriRa.Native;
 
 namespace ZalriRa;
 
@@ -14,14 +17,28 @@ sealed class HowToWindow : TalkWindow
 {
     private readonly SettingsStore _settings;
     private readonly Action _onClose;
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(33) };
+    private DateTime _started;
+    private Demo? _demo;
+    private KeyRow? _keys;
 
     public HowToWindow(SettingsStore settings, Action onClose) : base("How to use ZalriRa", chromeless: true)
     {
         _settings = settings;
         _onClose = onClose;
-        Width = 420;
-        Height = 300;
+        SizeToContent = SizeToContent.Height;
         Show(0);
+        _timer.Tick += (_, _) => Tick();
+        _timer.Start();
+        Closed += (_, _) => _timer.Stop();
+    }
+
+    /// <summary>Loops the page's demo and lights the diagram's keys held now or by the demo.</summary>
+    private void Tick()
+    {
+        var t = (DateTime.UtcNow - _started).TotalSeconds % DemoClock.Loop;
+        _demo?.Update(t);
+        _keys?.Update(OnboardingKeys.PressedSpots(Enumerable.Range(1, 254).Where(Win32.IsDown)), DemoClock.IsPressed(t));
     }
 
     /// <summary>Shows page 0 (reply) or page 1 (edit) in this window.</summary>
@@ -47,8 +64,16 @@ sealed class HowToWindow : TalkWindow
         next.IsDefault = true;
         next.HorizontalAlignment = HorizontalAlignment.Right;
 
+        _started = DateTime.UtcNow;
+        _demo = new Demo(edit: page == 1);
+        _keys = new KeyRow(hotkey, edit: page == 1);
+        _keys.Element.HorizontalAlignment = HorizontalAlignment.Center;
+        Width = Math.Max(420, Math.Max(_keys.Element.Width, _demo.Element.Width) + 48);
+
         var pageContent = UI.VStack(18,
             UI.Text(title, 17, FontWeights.SemiBold),
+            _demo.Element,
+            _keys.Element,
             list,
             next);
         pageContent.Margin = new Thickness(24);
