@@ -1,4 +1,4 @@
-// Tests of the memory store, the prompt and the settings file as the app joins them.
+// Tests of the memory store, the prompt, the settings file and the saved draft details as the app joins them.
 using ZalriRa.Core;
 
 namespace ZalriRa.Tests;
@@ -74,5 +74,19 @@ public class MemoryAndPromptTests
 
         File.WriteAllText(path, "{ not json");
         Assert.False(new SettingsStore(path).Values.Paused);
+    }
+
+    [Fact]
+    public void Draft_details_keep_one_line_per_session_across_updates()
+    {
+        var path = TempFile("details.jsonl");
+        var store = new DraftDetailsStore(path);
+        var details = new DraftDetails();
+        store.Record(details, toDisk: true);
+        store.Update(details.Id, true, d => d with { Outcome = "sent" });
+
+        var reloaded = new DraftDetailsStore(path);
+        reloaded.LoadSaved();
+        Assert.Equal("sent", Assert.Single(reloaded.Sessions).Outcome);
     }
 }

@@ -123,7 +123,7 @@ public sealed class DraftDetailsStore
         try
         {
             var line   = JsonSerializer.Serialize(details, Json.Options);
-            var marker = "\"id\":\"" + details.Id.ToString("D").ToUpperInvariant() + "\"";
+            var marker = "\"id\":\"" + details.Id.ToString("D") + "\"";
 
             var lines = File.Exists(FilePath)
                 ? File.ReadAllLines(FilePath).Where(l => l.Length > 0).ToList()

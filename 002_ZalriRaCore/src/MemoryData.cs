@@ -3,6 +3,8 @@
  * MemoryData object that is written to the memory file as JSON. Each record gets a fresh id when
  * made; MemoryStore replaces records with modified copies, so they are immutable.
  */
+using System.Text.Json.Serialization;
+
 namespace ZalriRa.Core;
 
 /// <summary>Everything remembered, as written to the memory file.</summary>
@@ -13,7 +15,7 @@ public sealed class MemoryData
     public List<Pin> Pins { get; set; } = [];
 
     /// <summary>No people, commitments or pins.</summary>
-    public bool IsEmpty => People.Count == 0 && Commitments.Count == 0 && Pins.Count == 0;
+    [JsonIgnore] public bool IsEmpty => People.Count == 0 && Commitments.Count == 0 && Pins.Count == 0;
 }
 
 /// <summary>Someone the user writes to: a name, other names and addresses they go by, and notes.</summary>
@@ -27,7 +29,7 @@ public sealed record Person
     public DateTime UpdatedAt { get; init; }
 
     /// <summary>The first word of the name.</summary>
-    public string FirstName => Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
+    [JsonIgnore] public string FirstName => Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
 
     /// <summary>Same card content: id, name, aliases in order and notes; the timestamps are left out.</summary>
     public bool SameAs(Person other) =>

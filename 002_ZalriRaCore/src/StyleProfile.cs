@@ -3,6 +3,8 @@
  * length, tone and formality knobs, and examples learned from the user's own edits. StyleEngine
  * turns a profile into the prompt's style section; StyleTitles names the knobs' values.
  */
+using System.Text.Json.Serialization;
+
 namespace ZalriRa.Core;
 
 public enum StyleLength { Shorter, Balanced, Longer }
@@ -36,11 +38,11 @@ public sealed record StyleProfile
     /// <summary>Sent versions of drafts the user changed, oldest first.</summary>
     public IReadOnlyList<string> LearnedExamples { get; init; } = [];
 
-    public string ResolvedName => Txt.IsBlank(Name) ? Txt.Trim(SystemFullName()) : Txt.Trim(Name);
+    [JsonIgnore] public string ResolvedName => Txt.IsBlank(Name) ? Txt.Trim(SystemFullName()) : Txt.Trim(Name);
 
-    public string ResolvedSignName => Txt.IsBlank(SignAs) ? FirstName(ResolvedName) : Txt.Trim(SignAs);
+    [JsonIgnore] public string ResolvedSignName => Txt.IsBlank(SignAs) ? FirstName(ResolvedName) : Txt.Trim(SignAs);
 
-    public string? ResolvedSignOff => Txt.IsBlank(EmailSignOff) ? null : Txt.Trim(EmailSignOff);
+    [JsonIgnore] public string? ResolvedSignOff => Txt.IsBlank(EmailSignOff) ? null : Txt.Trim(EmailSignOff);
 
     /// <summary>The first word of a name.</summary>
     public static string FirstName(string name) =>
