@@ -3,8 +3,8 @@
  * shapes ServerAPI's records and ServerError.Decode read. Sign-in codes go to the given writer
  * instead of an email. Every account is on the free plan: no payment can be taken here, no
  * entitlement token is signed, and no team or redeemable code exists. Drafts are not written by a
- * model; the reply is the user's dictation from the prompt, tidied into a sentence, and each one
- * counts toward the free plan's day and month allowance.
+ * model; the reply is the user's dictation from the prompt (an edit's <text>), tidied into a
+ * sentence, and each one counts toward the free plan's day and month allowance.
  */
 using System.Net;
 using System.Security.Cryptography;
@@ -172,10 +172,12 @@ public sealed class DraftServer : IDisposable
         return Ok(new ServerAPI.Draft { Text = Written(prompt, maxTokens), Entitlement = EntitlementOf(user) });
     }
 
-    /// <summary>The dictation in the prompt as a sentence, cut to about maxTokens words.</summary>
+    /// <summary>The dictation in the prompt, or for an edit the text being edited, as a sentence,
+    /// cut to about maxTokens words.</summary>
     static string Written(string prompt, int maxTokens)
     {
         var match = Regex.Match(prompt, @"<dictation>\s*(.*?)\s*</dictation>", RegexOptions.Singleline);
+        if (!match.Success) match = Regex.Match(prompt, @"<text>\s*(.*?)\s*</text>", RegexOptions.Singleline);
         var said = match.Success ? match.Groups[1].Value : prompt.Trim().Split('\n')[^1];
         var words = said.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         if (maxTokens > 0) words = words.Take(maxTokens).ToArray();
