@@ -9,7 +9,7 @@ public static class LanguageDetector
 {
     static readonly (string Code, string[] Words)[] Latin =
     [
-        ("en", ["the", "and", "is", "you", "to", "of", "it", "that", "for", "are", "thanks", "with"]),
+        ("en", ["the", "a", "and", "is", "you", "to", "of", "it", "that", "for", "are", "thanks", "with"]),
         ("de", ["der", "die", "und", "ist", "nicht", "ich", "sie", "das", "mit", "danke", "wir", "auch"]),
         ("fr", ["le", "la", "et", "est", "je", "vous", "les", "pas", "merci", "une", "pour", "des"]),
         ("es", ["el", "la", "y", "es", "que", "no", "gracias", "por", "los", "una", "para", "pero"]),
