@@ -48,6 +48,34 @@ public class MemoryAndPromptTests
     }
 
     [Fact]
+    public void Dates_resolve_against_today()
+    {
+        var wednesday = new DateTime(2026, 12, 23, 9, 0, 0);
+        Assert.Equal(new DateTime(2026, 12, 24), DateDetector.FirstMatch("I'll do it tomorrow", wednesday)?.Date.ToLocalTime().Date);
+        Assert.Equal(new DateTime(2026, 12, 25), DateDetector.FirstMatch("see you next Friday", wednesday)?.Date.ToLocalTime().Date);
+        Assert.Equal(new DateTime(2027, 1, 1), DateDetector.FirstMatch("see you next Friday", wednesday.AddDays(2))?.Date.ToLocalTime().Date);
+    }
+
+    [Fact]
+    public void A_reply_offers_its_commitment_and_new_person_once_and_saves_them_linked()
+    {
+        var store = new MemoryStore(TempFile("memory.json"));
+        var flow = new ConfirmSaveFlow(store);
+        var thread = ContextPacker.Make("Marta Silva: can you send the deck?", PackedContext.ContextSource.Screen);
+        SaveOffer[] Offers() => [.. flow.Offers("say I'll send it tomorrow", "Sure, I'll send the deck tomorrow.", thread, null, "t", "Jona Rudd", "Marta Silva")];
+
+        var offers = Offers();
+        var person = Assert.Single(offers, o => o.Kind is SaveOffer.PersonOffer { Name: "Marta Silva" });
+        var commitment = Assert.Single(offers, o => o.Kind is SaveOffer.CommitmentOffer { Text: "Send the deck" });
+        var marta = flow.Accept(person);
+        flow.Accept(commitment, marta);
+
+        Assert.Equal(marta, Assert.Single(store.Commitments).PersonId);
+        Assert.Equal("Marta Silva", Assert.Single(store.People).Name);
+        Assert.Empty(Offers());
+    }
+
+    [Fact]
     public void Prompt_carries_dictation_and_context()
     {
         var context = ContextPacker.Make("Anna: can we move lunch to Friday?", PackedContext.ContextSource.Screen);
