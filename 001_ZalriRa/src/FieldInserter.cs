@@ -69,8 +69,9 @@ internal sealed class FieldInserter
     public async Task<Outcome> Replace(string original, string text, EditRequest.EditScope scope, uint? pid)
     {
         var window = Win32.GetForegroundWindow();
-        if (pid is { } expected && ProcessOf(window) != expected) return new Outcome.NeedsTarget(PendingReason.OtherApp);
-        if (Focused(ProcessOf(window)) is not { } field) return new Outcome.NeedsTarget(PendingReason.NoField);
+        var focusPid = ProcessOf(window);
+        if (pid is { } expected && focusPid != expected) return new Outcome.NeedsTarget(PendingReason.OtherApp);
+        if (Focused(focusPid) is not { } field) return new Outcome.NeedsTarget(PendingReason.NoField);
 
         if (scope == EditRequest.EditScope.Selection)
         {
