@@ -53,6 +53,10 @@ internal sealed class AccountSettings
 	/// no fetch.
 	/// </summary>
 	private string? loadedTeam;
+	/// <summary>
+	/// Set when OnChanged skipped a render because a box was being typed in.
+	/// </summary>
+	private bool stale;
 
 	public AccountSettings(AppModel app)
 	{
@@ -66,6 +70,10 @@ internal sealed class AccountSettings
 		// Detaching on Unloaded stops the long-lived services from calling Render on a panel that
 		// is no longer shown.
 		Root.Unloaded += (_, _) => { app.Account.Changed -= OnChanged; app.Billing.Changed -= OnChanged; };
+		// A skipped render runs once the box loses focus; a button that takes the focus keeps its
+		// press, and the render follows the button's click instead.
+		Root.LostKeyboardFocus += (_, e) => { if (stale && e.NewFocus is not System.Windows.Controls.Primitives.ButtonBase) OnChanged(); };
+		Root.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler((_, _) => { if (stale) OnChanged(); }));
 
 		// Refresh comes after subscribing, so its change event reaches OnChanged.
 		app.Account.Refresh();
@@ -77,8 +85,10 @@ internal sealed class AccountSettings
 	private void OnChanged() => app.Dispatcher.BeginInvoke(() =>
 	{
 		// Same guard the others take: while the code field has focus, the render that would land on
-		// the next key stroke is the one that reverts the box to what's saved.
-		if (Root.IsKeyboardFocusWithin && Keyboard().FocusedElement is TextBox) return;
+		// the next key stroke is the one that reverts the box to what's saved. It is marked stale
+		// and retried when the box loses focus.
+		stale = Root.IsKeyboardFocusWithin && Keyboard().FocusedElement is TextBox;
+		if (stale) return;
 		Render();
 	});
 
@@ -358,7 +368,7 @@ internal sealed class AccountSettings
 		// Non-owners get an empty list and no extra render.
 		if (app.Account.Team?.IsOwner != true) { members = []; return; }
 		try { members = (await app.Account.TeamDetails()).Members; }
-		catch { members = []; }
+		catch (Exception error) { members = []; teamProblem = AccountStore.Message(error); }
 		Render();
 	}
 

@@ -180,9 +180,9 @@ internal sealed class OnboardingWindow : TalkWindow
         // Marshalled onto the window's dispatcher before any controls are touched.
         Dispatcher.BeginInvoke(() =>
         {
-            // Skipping the rebuild while the focus-target box has keyboard focus avoids replacing
-            // the box the user is typing in; the footnote then waits for the next change.
-            if (_session.AsksLanguage && _focusTarget?.IsKeyboardFocused != true) Render();
+            // Skipping the rebuild while any of this window's boxes has keyboard focus avoids
+            // replacing the box the user is typing in; the footnote then waits for the next change.
+            if (_session.AsksLanguage && !(System.Windows.Input.Keyboard.FocusedElement is TextBox typing && IsAncestorOf(typing))) Render();
         });
     }
 

@@ -246,12 +246,11 @@ internal sealed class HotkeyService : IDisposable
 
     private void ApplyPendingHotkey()
     {
-        // Clearing the field means several queued WmSetHotkey messages apply the latest hotkey
-        // only once.
-        if (pendingHotkey is { } h)
+        // Taking and clearing the field in one step means several queued WmSetHotkey messages
+        // apply the latest hotkey only once, and a hotkey saved meanwhile is never cleared unapplied.
+        if (Interlocked.Exchange(ref pendingHotkey, null) is { } h)
         {
             machine.SetHotkey(h);
-            pendingHotkey = null;
         }
     }
 

@@ -1,7 +1,7 @@
 /*
  * Builds the microphone status row as a grid holding an icon, a description and a status control.
  * A DispatcherTimer checks SpeechCapture.Access every second until Stop is called. The status
- * control is rebuilt and Changed is raised only when the granted state flips.
+ * control is rebuilt and Changed is raised only when the access state changes.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -21,7 +21,7 @@ internal sealed class PermissionsSection
     /// <summary>
     /// Null until the first Refresh, so the first check always renders and raises Changed.
     /// </summary>
-    private bool? _last;
+    private SpeechCapture.MicrophoneAccess? _last;
 
     public PermissionsSection()
     {
@@ -59,10 +59,9 @@ internal sealed class PermissionsSection
     {
         var access = SpeechCapture.Access();
         bool granted = access == SpeechCapture.MicrophoneAccess.Granted;
-        // Only granted versus not granted is compared, so a move between two denied reasons keeps
-        // the earlier button.
-        if (granted == _last) return;
-        _last = granted;
+        // The access itself is compared, so a move between two denied reasons rebuilds the button.
+        if (access == _last) return;
+        _last = access;
         if (granted)
         {
             _status.Content = UI.Symbol("\uEC61", 16, "Green");

@@ -61,6 +61,8 @@ internal sealed class SettingsWindow : TalkWindow
     private readonly StackPanel _tabs = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
     private readonly ContentControl _page = new();
     private SettingsTab _tab;
+    /// <summary>The permissions page's section while that page is showing; stopped on leaving it.</summary>
+    private PermissionsSection? _permissions;
 
     public SettingsWindow(AppModel app) : base("General", false, false)
     {
@@ -81,6 +83,7 @@ internal sealed class SettingsWindow : TalkWindow
 
         // Refresh runs only when the Account page is the one showing.
         Activated += (_, _) => { if (_tab == SettingsTab.Account) _app.Account.Refresh(); };
+        Closed += (_, _) => _permissions?.Stop();
     }
 
     public void Select(SettingsTab tab)
@@ -116,7 +119,8 @@ internal sealed class SettingsWindow : TalkWindow
         }
 
         // A new page object is built on every switch, so no page state carries over between
-        // visits.
+        // visits; the permissions section of the page being left stops polling.
+        _permissions?.Stop();
         _page.Content = tab switch
         {
             SettingsTab.General => new GeneralSettings(_app).Root,
@@ -133,9 +137,7 @@ internal sealed class SettingsWindow : TalkWindow
 
     private UIElement PermissionsPage()
     {
-        var permissions = new PermissionsSection();
-        // Each visit creates a new section and registers its own Stop for when the window closes.
-        Closed += (_, _) => permissions.Stop();
+        var permissions = _permissions = new PermissionsSection();
 
         return UI.Form(UI.Section(null, "ZalriRa never sends a message. It reads the screen only while you hold the key.",
             permissions.Row));

@@ -119,9 +119,14 @@ internal sealed class Tray : IDisposable
         encoder.Save(png);
         png.Position = 0;
         // The image goes through PNG into a System.Drawing Bitmap because NotifyIcon takes a
-        // System.Drawing Icon; GetHicon creates that icon's handle.
+        // System.Drawing Icon; GetHicon creates a handle that FromHandle doesn't own, so the icon
+        // returned is an owned copy and that handle is destroyed here.
         using var named = new Bitmap(png);
-        return Icon.FromHandle(named.GetHicon());
+        var handle = named.GetHicon();
+        using var borrowed = Icon.FromHandle(handle);
+        var owned = (Icon)borrowed.Clone();
+        Native.Win32.DestroyIcon(handle);
+        return owned;
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ internal sealed class WindowManager
     /// <summary>Close every window tied to a signed-in person, ahead of signing them out.</summary>
     public void CloseAccountWindows()
     {
-        Window?[] open = { _settings, _memory, _debug, _howTo, _setup };
+        Window?[] open = { _settings, _memory, _debug, _diagnostics, _howTo, _setup };
         foreach (Window? window in open) window?.Close();
     }
     public void ShowDiagnostics()
