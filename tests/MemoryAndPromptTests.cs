@@ -54,6 +54,8 @@ public class MemoryAndPromptTests
         Assert.Equal(new DateTime(2026, 12, 24), DateDetector.FirstMatch("I'll do it tomorrow", wednesday)?.Date.ToLocalTime().Date);
         Assert.Equal(new DateTime(2026, 12, 25), DateDetector.FirstMatch("see you next Friday", wednesday)?.Date.ToLocalTime().Date);
         Assert.Equal(new DateTime(2027, 1, 1), DateDetector.FirstMatch("see you next Friday", wednesday.AddDays(2))?.Date.ToLocalTime().Date);
+        Assert.Null(DateDetector.FirstMatch("she read 3 novels", wednesday));
+        Assert.Null(DateDetector.FirstMatch("see you next weekend", wednesday));
     }
 
     [Fact]

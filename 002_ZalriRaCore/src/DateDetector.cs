@@ -76,10 +76,10 @@ public static class DateDetector
     /// </summary>
     private static readonly Regex Pattern = new(
         @"(?i)\b(?:"
-        + @"(?<rel>today|tonight|tomorrow|tmrw|next\s+week|end\s+of\s+(?:the\s+)?(?:day|week))"
+        + @"(?<rel>today|tonight|tomorrow|tmrw|next\s+week|end\s+of\s+(?:the\s+)?(?:day|week))\b"
         + @"|(?:(?<mod>next|this|coming)\s+)?(?<wd>" + Weekday + @")\b"
         + @"|(?<m1>" + Month + @")\s+(?<d1>\d{1,2})(?:st|nd|rd|th)?\b"
-        + @"|(?:the\s+)?(?<d2>\d{1,2})(?:st|nd|rd|th)?(?:\s+of)?\s+(?<m2>" + Month + ")"
+        + @"|(?:the\s+)?(?<d2>\d{1,2})(?:st|nd|rd|th)?(?:\s+of)?\s+(?<m2>" + Month + @")\b"
         + @"|the\s+(?<d3>\d{1,2})(?:st|nd|rd|th)\b"
         + @"|(?<n1>\d{1,2})/(?<n2>\d{1,2})(?:/(?<y>\d{2,4}))?\b"
         + ")",
