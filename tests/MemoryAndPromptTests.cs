@@ -20,6 +20,11 @@ public class MemoryAndPromptTests
         Assert.Equal("Anna Novak", reloaded.Match("Hi Ani, about Friday")?.Name);
         Assert.Single(reloaded.CommitmentsFor(anna.Id));
         Assert.Single(reloaded.PinsFor(anna.Id));
+
+        var broken = File.ReadAllText(path)[..40];
+        File.WriteAllText(path, broken);
+        new MemoryStore(path).AddPin("Budget moved");
+        Assert.Equal(broken, File.ReadAllText(path + ".unreadable"));
     }
 
     [Fact]

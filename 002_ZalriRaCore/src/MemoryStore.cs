@@ -33,7 +33,7 @@ public sealed class MemoryStore
     {
         FilePath = filePath;
         // Load returns null both for a missing file and for any read or parse error, so either
-        // case starts with empty memory.
+        // case starts with empty memory; an unreadable file is logged and copied aside first.
         Data = Load(filePath) ?? new MemoryData();
     }
 
@@ -44,7 +44,13 @@ public sealed class MemoryStore
             if (!File.Exists(path)) return null;
             return JsonSerializer.Deserialize<MemoryData>(File.ReadAllText(path), Json.Options);
         }
-        catch { return null; }
+        catch (Exception ex)
+        {
+            // The copy keeps what the file held, since the next save replaces it.
+            Log.Memory.Error("Couldn't read memory, starting empty: " + ex.Message);
+            try { File.Copy(path, path + ".unreadable", overwrite: true); } catch { }
+            return null;
+        }
     }
 
     // ----- Reading -----
