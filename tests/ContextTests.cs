@@ -1,4 +1,4 @@
-// Tests of choosing, redacting and cleaning the text around a draft (ContextPacker, DraftCleaner).
+// Tests of choosing, redacting and cleaning the text around a draft (ContextPacker, EditTarget, DraftCleaner).
 using ZalriRa.Core;
 
 namespace ZalriRa.Tests;
@@ -46,9 +46,16 @@ public class ContextTests
     }
 
     [Fact]
+    public void An_edit_covers_the_reply_above_a_quote_with_windows_line_ends()
+    {
+        Assert.Equal("Sounds good.", EditTarget.Whole("Sounds good.\r\n> lunch on Friday?")?.Text);
+    }
+
+    [Fact]
     public void Clean_strips_fence_preamble_subject_and_quotes()
     {
         Assert.Equal("Hi Anna, Friday works.", DraftCleaner.Clean("```\nSure, here's a reply:\nSubject: Lunch\n\"Hi Anna, Friday works.\"\n```"));
         Assert.Equal("\"Yes\" or \"no\"", DraftCleaner.Clean("\"Yes\" or \"no\""));
+        Assert.Equal("Hi Anna, Friday works.", DraftCleaner.Clean("Sure, here's a reply:\r\n\r\nHi Anna, Friday works."));
     }
 }

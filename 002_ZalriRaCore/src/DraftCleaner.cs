@@ -1,9 +1,9 @@
 /*
  * Cleans model output in a fixed order, each step working on the result of the one before. First
- * an opening code fence and its matching closing line are removed. Then leading preamble, subject
- * and blank lines are dropped, using IsPreamble and IsSubjectLine. Finally one pair of wrapping
- * quotes, bold markers, CRLF line ends and trailing spaces are removed, and blank lines are
- * collapsed.
+ * CRLF line ends become LF, and an opening code fence and its matching closing line are removed.
+ * Then leading preamble, subject and blank lines are dropped, using IsPreamble and IsSubjectLine.
+ * Finally one pair of wrapping quotes, bold markers and trailing spaces are removed, and blank
+ * lines are collapsed.
  */
 using System;
 using System.Linq;
@@ -18,7 +18,7 @@ public static class DraftCleaner
     // Clean a raw model draft for insertion: strip code fences, a preamble line, a redundant subject: and wrapping quotes.
     public static string Clean(string raw)
     {
-        var text = Txt.Trim(raw);
+        var text = Txt.Trim(raw).Replace("\r\n", "\n");
 
         // Only a fence at the very start counts; the closing fence is removed only when it is the
         // last line.
@@ -62,7 +62,6 @@ public static class DraftCleaner
 
         // Bold markers are removed anywhere in the text, not only at its edges.
         text = text.Replace("**", "");
-        text = text.Replace("\r\n", "\n");
 
         text = string.Join("\n", text.Split('\n').Select(l => Regex.Replace(l, @"[ \t]+$", "")));
         text = Txt.CollapseBlankLines(text);

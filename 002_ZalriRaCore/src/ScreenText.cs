@@ -96,8 +96,9 @@ public static class ScreenText
     public static int? QuoteStart(string text)
     {
         // In multiline mode .NET's `$` matches only before \n, so each \r\n becomes a same-length
-        // \n\0 and the index found still points into the original text.
-        var location = QuoteMarkers.Match(text.Replace("\r\n", "\n\0"));
+        // space and \n, which leaves every line start in place, and the index found still points
+        // into the original text.
+        var location = QuoteMarkers.Match(text.Replace("\r\n", " \n"));
         if (!location.Success) return null;
 
         return Math.Min(location.Index, text.Length);
