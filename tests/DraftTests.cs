@@ -36,4 +36,11 @@ public class DraftTests
         var draft = await Answering(essay).Compose(Email with { Intent = "write a long essay about the climate" }, default);
         Assert.Equal(ReplyGuard.RefusalForLanguage("en"), draft.Text);
     }
+
+    [Fact]
+    public void A_reply_matches_its_copy_with_spaces_folded_and_not_a_missing_copy()
+    {
+        Assert.True(ReplyRules.SameText("Hi\u00A0 Marta ", "Hi Marta"));
+        Assert.False(ReplyRules.SameText(null, "Hi Marta"));
+    }
 }
