@@ -74,7 +74,7 @@ internal sealed class DebugWindow : TalkWindow
 
         if (!settings.ShowsDraftDetails)
         {
-            _content.Content = Unavailable("\uE946", "Debug is off", "Turn on Record each reply to see what each draft used.",
+            _content.Content = Unavailable(UI.Glyph.Info, "Debug is off", "Turn on Record each reply to see what each draft used.",
                 UI.Push("Open Settings", () => _app.Windows.ShowSettings(SettingsTab.General)));
             return;
         }
@@ -94,7 +94,7 @@ internal sealed class DebugWindow : TalkWindow
 
         UIElement right;
         var sessions = _app.DraftDetails.Sessions;
-        if (sessions.Count == 0) right = Unavailable("\uE8F2", "No reply recorded yet", $"Hold {settings.Hotkey.DisplayName} and speak.");
+        if (sessions.Count == 0) right = Unavailable(UI.Glyph.Bubble, "No reply recorded yet", $"Hold {settings.Hotkey.DisplayName} and speak.");
         else
         {
             // Picks the remembered session if it still exists, otherwise sessions[0]. Count is
@@ -141,7 +141,7 @@ internal sealed class DebugWindow : TalkWindow
         var editDraft = details.Kind == DraftDetails.DetailsKind.Edit;
         return UI.VStack(2,
             UI.HStack(5,
-                UI.Symbol(editDraft ? "\uE70F" : "\uE8F2", 12, "TextSecondary"),
+                UI.Symbol(editDraft ? UI.Glyph.Pencil : UI.Glyph.Bubble, 12, "TextSecondary"),
                 UI.Text(editDraft ? "Edit" : "Reply", 13, FontWeights.Medium),
                 UI.Text(details.Field?.App ?? "", 13, color: "TextSecondary")),
             UI.Secondary(details.Date.ToLocalTime().ToString("t") + (details.Outcome != null ? " · " + details.Outcome : ""), 11, false));
@@ -200,7 +200,7 @@ internal sealed class DebugWindow : TalkWindow
             // secondary colour.
             var live = conversation.Status == DraftDetails.ConversationStatus.Found;
             sections.Add(UI.Section("Thread or chat history", null,
-                UI.HStack(8, UI.Symbol(live ? "\uEC61" : "\uEA3A", 13, live ? "Green" : "TextSecondary"), UI.Text(conversation.Summary, 13, null, "TextPrimary", true)),
+                UI.HStack(8, UI.Symbol(live ? UI.Glyph.CheckCircleFill : UI.Glyph.Circle, 13, live ? "Green" : "TextSecondary"), UI.Text(conversation.Summary, 13, null, "TextPrimary", true)),
                 conversation.Elements is { } elements && conversation.ReadMilliseconds is { } readMs
                     ? UI.Value("Screen read", $"{elements} elements, {conversation.Levels ?? 0} levels up, {readMs} ms") : null,
                 conversation.Text != null ? LongText("What was sent", conversation.Text, expanded: true) : null));
@@ -313,7 +313,7 @@ internal sealed class DebugWindow : TalkWindow
             Background = Brushes.Transparent, FontSize = 12, Padding = new Thickness(0, 2, 0, 2),
             Visibility = expanded ? Visibility.Visible : Visibility.Collapsed
         };
-        var chevron = UI.Symbol(expanded ? "\uE70D" : "\uE76C", 9, "TextSecondary");
+        var chevron = UI.Symbol(expanded ? UI.Glyph.Chevron : "\uE76C", 9, "TextSecondary");
         // The button is created with an empty action, and the real toggle is attached through
         // Click just below.
         var button = UI.Plain(UI.HStack(6, chevron, UI.Text(title, 13)), () => { });
@@ -324,7 +324,7 @@ internal sealed class DebugWindow : TalkWindow
             // the body and the chevron together.
             var shown = body.Visibility != Visibility.Visible;
             body.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
-            chevron.Text = shown ? "\uE70D" : "\uE76C";
+            chevron.Text = shown ? UI.Glyph.Chevron : "\uE76C";
         };
         return UI.VStack(4, button, body);
     }

@@ -111,7 +111,7 @@ internal sealed class Demo
                 Padding = new Thickness(6, 2, 6, 2),
                 Margin = new Thickness(0, 0, 7, 0),
                 Child = UI.HStack(3,
-                    UI.Symbol("\uE70F", 9, "OnAccent"),
+                    UI.Symbol(UI.Glyph.Pencil, 9, "OnAccent"),
                     UI.Text("Edit", 10, FontWeights.SemiBold, "OnAccent")),
             };
             reason.SetResourceReference(Border.BackgroundProperty, "Accent");

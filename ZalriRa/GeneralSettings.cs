@@ -120,7 +120,7 @@ internal sealed class GeneralSettings
     private void OnWhisper() => _app.Dispatcher.BeginInvoke(new Action(RenderWhisper));
 
     private static UIElement Problem(string text) =>
-        UI.HStack(6, UI.Symbol("\uE7BA", 12, "Orange"),
+        UI.HStack(6, UI.Symbol(UI.Glyph.Warning, 12, "Orange"),
             UI.Text(text, 12, color: "Orange", wrap: true, align: TextAlignment.Left));
 
     private void RenderWhisper()
@@ -148,7 +148,7 @@ internal sealed class GeneralSettings
                 break;
             case LocalWhisper.WhisperState.Ready:
                 row = UI.HStack(6,
-                    UI.Symbol("\uEC61", 13, "TextSecondary"), UI.Secondary($"{name} is ready. It runs on this PC.", 13, true));
+                    UI.Symbol(UI.Glyph.CheckCircleFill, 13, "TextSecondary"), UI.Secondary($"{name} is ready. It runs on this PC.", 13, true));
                 break;
             // Every other state gets the retry row, which calls EnsureReady again.
             default:

@@ -172,7 +172,7 @@ internal sealed class MemoryWindow : TalkWindow
     private UIElement CommitmentList(List<Commitment> commitments)
     {
         if (commitments.Count == 0)
-            return Empty("\uE9D5", "No commitments",
+            return Empty(UI.Glyph.List, "No commitments",
                 "When a reply promises something (“I'll send the contract Friday”), ZalriRa offers to save it here. Nothing is saved unless you click the offer.");
         StackPanel stack = new() { Margin = new Thickness(12, 6, 12, 6) };
         foreach (Commitment commitment in commitments)
@@ -231,7 +231,7 @@ internal sealed class MemoryWindow : TalkWindow
         Calendar calendar = new() { SelectedDate = value.ToLocalTime().Date, DisplayDate = value.ToLocalTime().Date };
         System.Windows.Controls.Primitives.Popup popup = new() { Child = calendar, StaysOpen = false, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         Button label = UI.Plain(UI.HStack(4,
-            UI.Symbol("\uE787", 12, overdue ? "Orange" : "TextSecondary"),
+            UI.Symbol(UI.Glyph.Calendar, 12, overdue ? "Orange" : "TextSecondary"),
             UI.Text(value.ToLocalTime().ToString("d"), 12, color: "TextPrimary")), () => popup.IsOpen = true, "Change the due date");
         popup.PlacementTarget = label;
         calendar.SelectedDatesChanged += (_, _) =>
@@ -243,7 +243,7 @@ internal sealed class MemoryWindow : TalkWindow
             changed(DateTime.SpecifyKind(picked.Date.AddHours(12), DateTimeKind.Local).ToUniversalTime());
         };
 
-        Button clear = UI.Plain(UI.Symbol("\uE711", 9, "TextTertiary"), () => changed(null), "Remove the due date");
+        Button clear = UI.Plain(UI.Symbol(UI.Glyph.Close, 9, "TextTertiary"), () => changed(null), "Remove the due date");
         StackPanel row = UI.HStack(4, label, clear);
         // The popup sits in the same Grid as the row, so it is part of the returned element and is
         // dropped along with it on the next render.
@@ -274,7 +274,7 @@ internal sealed class MemoryWindow : TalkWindow
         list.SelectionChanged += (_, _) => { _selectedPerson = (list.SelectedItem as ListBoxItem)?.Tag as Guid?; Render(); };
 
         // Creates a card named "New person" and selects it, so its editor opens right away.
-        Button add = UI.Plain(UI.Label("Add Person", "\uE710", 12, "TextPrimary", "TextSecondary"), () => { _selectedPerson = _memory.AddPerson("New person").Id; Render(); });
+        Button add = UI.Plain(UI.Label("Add Person", UI.Glyph.Plus, 12, "TextPrimary", "TextSecondary"), () => { _selectedPerson = _memory.AddPerson("New person").Id; Render(); });
         add.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         add.Margin = new Thickness(8);
         DockPanel column = new();
@@ -297,7 +297,7 @@ internal sealed class MemoryWindow : TalkWindow
         Person? selectedPerson = _selectedPerson is { } id ? _memory.Person(id) : null;
         UIElement detail = selectedPerson is not null
             ? PersonEditor(selectedPerson)
-            : Empty("\uE77B", people.Count == 0 ? "No people yet" : "Pick a person", "A person card tells ZalriRa who you're replying to: their name, emails or handles, and notes. It's used when their name or email shows up in the thread you reply to.");
+            : Empty(UI.Glyph.Person, people.Count == 0 ? "No people yet" : "Pick a person", "A person card tells ZalriRa who you're replying to: their name, emails or handles, and notes. It's used when their name or email shows up in the thread you reply to.");
         Grid.SetColumn(detail, 2);
         layout.Children.Add(detail);
         return layout;
@@ -394,10 +394,10 @@ internal sealed class MemoryWindow : TalkWindow
         List<Commitment> commitments = _memory.CommitmentsFor(person.Id);
         if (commitments.Count > 0)
             sections.Add(UI.Section("Commitments", null, commitments.Select(c => UI.Label(c.Text,
-                c.Done ? "\uE930" : "\uEA3A", color: c.Done ? "TextSecondary" : "TextPrimary", iconColor: "TextSecondary")).ToArray()));
+                c.Done ? UI.Glyph.CheckCircle : UI.Glyph.Circle, color: c.Done ? "TextSecondary" : "TextPrimary", iconColor: "TextSecondary")).ToArray()));
         List<Pin> pins = _memory.PinsFor(person.Id);
         if (pins.Count > 0)
-            sections.Add(UI.Section("Pins", null, pins.Select(p => UI.Label(p.Text, "\uE718", color: "TextPrimary", iconColor: "TextSecondary")).ToArray()));
+            sections.Add(UI.Section("Pins", null, pins.Select(p => UI.Label(p.Text, UI.Glyph.Pin, color: "TextPrimary", iconColor: "TextSecondary")).ToArray()));
         sections.Add(UI.Section(null, null, lastRow));
         return UI.Form(sections.ToArray());
     }
@@ -412,7 +412,7 @@ internal sealed class MemoryWindow : TalkWindow
     private UIElement PinList(List<Pin> pins)
     {
         if (pins.Count == 0)
-            return Empty("\uE718", "No pins", "Say “note to self: …” or “pin that …” while dictating a reply, and ZalriRa offers to keep that fact here. It stays out of the message.");
+            return Empty(UI.Glyph.Pin, "No pins", "Say “note to self: …” or “pin that …” while dictating a reply, and ZalriRa offers to keep that fact here. It stays out of the message.");
         StackPanel stack = new() { Margin = new Thickness(12, 6, 12, 6) };
         foreach (Pin pin in pins)
         {
@@ -422,7 +422,7 @@ internal sealed class MemoryWindow : TalkWindow
                 pin.Thread is { } thread
                     ? UI.Text(thread, 12, color: "TextSecondary", maxWidth: 260)
                     : null);
-            UIElement row = UI.HStack(10, UI.Symbol("\uE718", 13, "TextSecondary"), UI.VStack(3, textBox, details));
+            UIElement row = UI.HStack(10, UI.Symbol(UI.Glyph.Pin, 13, "TextSecondary"), UI.VStack(3, textBox, details));
             stack.Children.Add(RowWithDelete(row, "Delete this pin", () => _memory.DeletePin(pin.Id)));
         }
         return Scroll(stack);
@@ -453,7 +453,7 @@ internal sealed class MemoryWindow : TalkWindow
     private UIElement PersonPicker(Guid? personId, Action<Guid?> changed)
     {
         string name = _memory.Person(personId)?.Name ?? "No person";
-        Button button = UI.Plain(UI.Label(name, "\uE77B", 12, "TextSecondary", "TextSecondary"), () => { });
+        Button button = UI.Plain(UI.Label(name, UI.Glyph.Person, 12, "TextSecondary", "TextSecondary"), () => { });
         button.Click += (_, _) =>
         {
             ContextMenu menu = new() { PlacementTarget = button, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
@@ -480,7 +480,7 @@ internal sealed class MemoryWindow : TalkWindow
     private static UIElement RowWithDelete(UIElement content, string help, Action delete)
     {
         DockPanel row = new() { Margin = new Thickness(0, 5, 0, 5) };
-        Button button = UI.Plain(UI.Symbol("\uE74D", 13, "TextSecondary"), delete, help);
+        Button button = UI.Plain(UI.Symbol(UI.Glyph.Trash, 13, "TextSecondary"), delete, help);
         DockPanel.SetDock(button, Dock.Right);
         row.Children.Add(button);
         row.Children.Add(content);

@@ -135,7 +135,7 @@ sealed class OverlayView
 	private static Border EditTag()
 	{
 		var content = UI.HStack(4,
-			UI.Symbol("\uE70F", 10, "OnAccent"),
+			UI.Symbol(UI.Glyph.Pencil, 10, "OnAccent"),
 			UI.Text("Edit", 11, FontWeights.SemiBold, "OnAccent", false, double.PositiveInfinity, TextAlignment.Left));
 		var tag = new Border
 		{
@@ -167,7 +167,7 @@ sealed class OverlayView
 		// only when there are offers or an edit to dismiss.
 		var children = new List<UIElement?>
 		{
-			UI.Symbol("\uEC61", 15, "Green"),
+			UI.Symbol(UI.Glyph.CheckCircleFill, 15, "Green"),
 			Fitting(_model.InsertedNote ?? "Inserted. Review it, then press Send.", 13, lines: 2, maxWidth: 340),
 			_model.EditedOriginal is null ? null : Small(UI.Push("Undo", _model.OnUndoEdit, help: "Put the original text back (the same as Ctrl+Z in the app)")),
 			_model.EditedOriginal is null ? null : Small(UI.Push("Copy Original", _model.OnCopyOriginal, help: "Copy the text as it was before the edit")),
@@ -207,12 +207,12 @@ sealed class OverlayView
 		// Marking an offer saved therefore needs a new Render to change its glyph, title and
 		// colour.
 		bool Saved() => _model.SavedOffers.Contains(offer.Id);
-		string glyph() => Saved() ? "\uE73E" : offer.Kind switch
+		string glyph() => Saved() ? UI.Glyph.Check : offer.Kind switch
 		{
-			SaveOffer.CommitmentOffer => "\uE9D5",
-			SaveOffer.PersonOffer => "\uE8FA",
-			SaveOffer.AliasOffer => "\uE910",
-			_ => "\uE718",
+			SaveOffer.CommitmentOffer => UI.Glyph.List,
+			SaveOffer.PersonOffer => UI.Glyph.PersonAdd,
+			SaveOffer.AliasOffer => UI.Glyph.At,
+			_ => UI.Glyph.Pin,
 		};
 		string title() => Saved() ? "Saved to Memory" : ChipTitle(offer.Title);
 		var content = UI.HStack(5,
@@ -249,7 +249,7 @@ sealed class OverlayView
 		DockPanel.SetDock(closeButtons, Dock.Right);
 		content.Children.Add(closeButtons);
 
-		content.Children.Add(UI.HStack(8, UI.Symbol("\uE8AC", 13, "Accent"),
+		content.Children.Add(UI.HStack(8, UI.Symbol(UI.Glyph.Cursor, 13, "Accent"),
 			Fitting(_model.PendingNote ?? $"Draft ready. Click into the reply box, then tap {_model.HotkeyName}.",
 				13, FontWeights.Medium, lines: 2, maxWidth: 320)));
 
@@ -281,7 +281,7 @@ sealed class OverlayView
 	{
 		// Only Warning messages get the orange icon. Every other kind gets the secondary-coloured
 		// icon.
-		var icon = message.Kind == OverlayMessage.MessageKind.Warning ? UI.Symbol("\uE7BA", 15, "Orange") : UI.Symbol("\uE946", 15, "TextSecondary");
+		var icon = message.Kind == OverlayMessage.MessageKind.Warning ? UI.Symbol(UI.Glyph.Warning, 15, "Orange") : UI.Symbol(UI.Glyph.Info, 15, "TextSecondary");
 		var text = UI.VStack(2,
 			Fitting(message.Title, 13, FontWeights.Medium, lines: 2, maxWidth: 280),
 			message.Detail is null ? null : Fitting(message.Detail, 12, lines: 4, maxWidth: 280, secondary: true));
@@ -337,14 +337,14 @@ sealed class OverlayView
 		// Not editable: a plain status tag.
 		if (_model.EditTarget is { } editing)
 		{
-			var tag = UI.Badge(editing, "\uE8AC");
+			var tag = UI.Badge(editing, UI.Glyph.Cursor);
 			tag.ToolTip = "Edit mode changes this text";
 			Add(tag);
 		}
 
 		if (_model.ContextBadge is { } context)
 		{
-			var badge = UI.Badge(_model.ContextEnabled ? context : "No context", "\uE8BD", dimmed: !_model.ContextEnabled);
+			var badge = UI.Badge(_model.ContextEnabled ? context : "No context", UI.Glyph.Quote, dimmed: !_model.ContextEnabled);
 			Add(UI.Plain(badge, _model.OnToggleContext,
 				_model.ContextEnabled ? $"Using your {context.ToLowerInvariant()} as the thread. Click to leave it out." : $"Click to use your {context.ToLowerInvariant()} again."));
 		}
@@ -354,7 +354,7 @@ sealed class OverlayView
 		// plain tag that cannot be clicked.
 		if (_model.PersonChoices.Count > 0)
 		{
-			var badge = UI.Badge(_model.PersonBadge ?? "Who?", "\uE77B", dimmed: _model.PersonBadge is null);
+			var badge = UI.Badge(_model.PersonBadge ?? "Who?", UI.Glyph.Person, dimmed: _model.PersonBadge is null);
 			var button = UI.Plain(badge, () => { },
 				_model.PersonBadge is { } who
 					? $"Using your notes about {who}. Click to pick someone else."
@@ -364,7 +364,7 @@ sealed class OverlayView
 		}
 		else if (_model.PersonBadge is { } who)
 		{
-			Add(UI.Badge(who, "\uE77B"));
+			Add(UI.Badge(who, UI.Glyph.Person));
 		}
 
 		// When there is nothing to show, the method returns null instead of an empty panel.
@@ -396,11 +396,11 @@ sealed class OverlayView
 	}
 
 	private Button DetailsButton() =>
-		UI.Plain(UI.Symbol("\uE946", 14, "TextSecondary"), _model.OnShowDetails, "Draft Details: what this draft was built from");
+		UI.Plain(UI.Symbol(UI.Glyph.Info, 14, "TextSecondary"), _model.OnShowDetails, "Draft Details: what this draft was built from");
 
 	private Button CloseButton()
 	{
-		var glyph = UI.Symbol("\uE711", 8, "TextSecondary");
+		var glyph = UI.Symbol(UI.Glyph.Close, 8, "TextSecondary");
 		glyph.FontWeight = FontWeights.Bold;
 		glyph.HorizontalAlignment = HorizontalAlignment.Center;
 		// A radius of 9 is half the 18-unit width and height, so the ring is drawn as a circle.

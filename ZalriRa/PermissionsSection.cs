@@ -35,7 +35,7 @@ internal sealed class PermissionsSection
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var icon = SettingsIcon.Make("\uE720", System.Windows.Media.Color.FromRgb(255, 149, 0));
+        var icon = SettingsIcon.Make(UI.Glyph.Mic, System.Windows.Media.Color.FromRgb(255, 149, 0));
         icon.Margin = new Thickness(0, 0, 10, 0);
         grid.Children.Add(icon);
         Grid.SetColumn(text, 1);
@@ -64,7 +64,7 @@ internal sealed class PermissionsSection
         _last = access;
         if (granted)
         {
-            _status.Content = UI.Symbol("\uEC61", 16, "Green");
+            _status.Content = UI.Symbol(UI.Glyph.CheckCircleFill, 16, "Green");
         }
         else
         {

@@ -28,11 +28,11 @@ internal static class SettingsTabs
 
     public static string Symbol(this SettingsTab tab) => tab switch
     {
-        SettingsTab.General => "\uE713",
-        SettingsTab.Account => "\uE77B",
-        SettingsTab.More => "\uE712",
-        SettingsTab.Style => "\uE8D2",
-        _ => "\uEA18",
+        SettingsTab.General => UI.Glyph.Gear,
+        SettingsTab.Account => UI.Glyph.Person,
+        SettingsTab.More => UI.Glyph.More,
+        SettingsTab.Style => UI.Glyph.Font,
+        _ => UI.Glyph.Shield,
     };
 
     /// <summary>
