@@ -333,15 +333,15 @@ internal sealed class DebugWindow : TalkWindow
     /// Centred empty-state panel made of a large glyph, a title, a wrapped description and an
     /// optional button. The button is centred before it is stacked.
     /// </summary>
-    private static UIElement Unavailable(string glyph, string title, string description, System.Windows.Controls.Button? action = null)
+    private static UIElement Unavailable(string glyph, string title, string description, Button? action = null)
     {
         var symbol = UI.Symbol(glyph, 30, "TextTertiary");
         symbol.HorizontalAlignment = HorizontalAlignment.Center;
         if (action != null) action.HorizontalAlignment = HorizontalAlignment.Center;
         var stack = UI.VStack(8,
             symbol,
-            UI.Text(title, 15, FontWeights.SemiBold, "TextPrimary", true, double.PositiveInfinity, TextAlignment.Center),
-            UI.Text(description, 13, null, "TextSecondary", true, double.PositiveInfinity, TextAlignment.Center),
+            UI.Text(title, 15, FontWeights.SemiBold, "TextPrimary", align: TextAlignment.Center),
+            UI.Text(description, 13, null, "TextSecondary", align: TextAlignment.Center),
             action);
         stack.HorizontalAlignment = HorizontalAlignment.Center;
         stack.VerticalAlignment = VerticalAlignment.Center;

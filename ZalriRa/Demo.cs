@@ -58,7 +58,7 @@ internal sealed class Demo
     {
         _edit = edit;
 
-        var unsent = new Border
+        var incoming = new Border
         {
             CornerRadius = new CornerRadius(12),
             Background = new SolidColorBrush(ThemeManager.IsDark
@@ -105,7 +105,7 @@ internal sealed class Demo
         // in both phases.
         if (edit)
         {
-            var reason = new Border
+            var tag = new Border
             {
                 CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(6, 2, 6, 2),
@@ -114,8 +114,8 @@ internal sealed class Demo
                     UI.Symbol(UI.Glyph.Pencil, 9, "OnAccent"),
                     UI.Text("Edit", 10, FontWeights.SemiBold, "OnAccent")),
             };
-            reason.SetResourceReference(Border.BackgroundProperty, "Accent");
-            _bubbleContent.Children.Add(reason);
+            tag.SetResourceReference(Border.BackgroundProperty, "Accent");
+            _bubbleContent.Children.Add(tag);
         }
 
         // This order fixes the left-to-right layout. Update shows either bars and words
@@ -156,7 +156,7 @@ internal sealed class Demo
             Padding = new Thickness(14),
             HorizontalAlignment = HorizontalAlignment.Center,
             BorderThickness = new Thickness(1),
-            Child = UI.VStack(10, unsent, writingField, strip),
+            Child = UI.VStack(10, incoming, writingField, strip),
         };
         panel.SetResourceReference(Border.BackgroundProperty, "CardBackground");
         panel.SetResourceReference(Border.BorderBrushProperty, "CardBorder");

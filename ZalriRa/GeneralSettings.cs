@@ -132,7 +132,7 @@ internal sealed class GeneralSettings
         switch (whisper.State)
         {
             case LocalWhisper.WhisperState.NotDownloaded:
-                row = UI.Row($"{name} runs on this PC. It needs a one-time 574 MB download.",
+                row = UI.Row($"{name} runs on this PC. It needs a one-time {LocalWhisper.DownloadSize} download.",
                     UI.Push("Download", () => whisper.EnsureReady()));
                 break;
             // Progress is a fraction scaled by 100; for 0.429 the bar sits at 42.9 and the text
@@ -140,7 +140,7 @@ internal sealed class GeneralSettings
             case LocalWhisper.WhisperState.Downloading d:
                 row = UI.VStack(6,
                     new ProgressBar { Value = d.Progress * 100, Maximum = 100 },
-                    UI.Secondary($"Downloading {name}… {(int)(d.Progress * 100)}% of 574 MB", 12, true));
+                    UI.Secondary($"Downloading {name}… {(int)(d.Progress * 100)}% of {LocalWhisper.DownloadSize}", 12, true));
                 break;
             // Both states share the spinner row, since neither needs user action.
             case LocalWhisper.WhisperState.Downloaded or LocalWhisper.WhisperState.Loading:

@@ -271,7 +271,7 @@ internal sealed class OnboardingWindow : TalkWindow
             // The footnote depends on the download state, which is why OnWhisper re-renders.
             var footnote = LocalWhisper.Shared.IsDownloaded
                 ? "Speech stays on this PC."
-                : $"{language} downloads once (574 MB) and runs on this PC. Speech stays on this PC.";
+                : $"{language} downloads once ({LocalWhisper.DownloadSize}) and runs on this PC. Speech stays on this PC.";
 
             form.Add(UI.Section(null, footnote, UI.Row("Language", picker)));
 

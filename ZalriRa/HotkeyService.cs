@@ -43,7 +43,7 @@ internal sealed class HotkeyService : IDisposable
             t = new Timer(_ =>
             {
                 // The press value travels as wParam and comes back to ArmElapsed as a ulong.
-                PostThreadMessage(ThreadId, WmArm, (nint)press, 0);
+                PostThreadMessage(_threadId, WmArm, (nint)press, 0);
                 lock (timers)
                     timers.Remove(t!);
                 t!.Dispose();
@@ -57,7 +57,7 @@ internal sealed class HotkeyService : IDisposable
     /// <summary>
     /// Written by Run on the hook thread; zero until then, which Dispose checks before posting.
     /// </summary>
-    private uint ThreadId;
+    private uint _threadId;
     private nint _hook;
     private readonly HotkeyMachine machine = new();
     /// <summary>
@@ -107,7 +107,7 @@ internal sealed class HotkeyService : IDisposable
         // the hook thread; if the loop hasn't started yet, Run applies pendingHotkey itself.
         Hotkey = hotkey;
         pendingHotkey = hotkey;
-        PostThreadMessage(ThreadId, WmSetHotkey, 0, 0);
+        PostThreadMessage(_threadId, WmSetHotkey, 0, 0);
         return true;
     }
 
@@ -178,7 +178,7 @@ internal sealed class HotkeyService : IDisposable
 
     /// <summary>Unhooks and rehooks on the hook thread.</summary>
     private void Rehook() =>
-        PostThreadMessage(ThreadId, WmRehook, 0, 0);
+        PostThreadMessage(_threadId, WmRehook, 0, 0);
 
     private void OnSessionSwitch(object? sender, SessionSwitchEventArgs e)
     {
@@ -199,7 +199,7 @@ internal sealed class HotkeyService : IDisposable
 
     private void Run()
     {
-        ThreadId = GetCurrentThreadId();
+        _threadId = GetCurrentThreadId();
         // PostThreadMessage fails for a thread that has no queue yet, so the queue is forced into
         // existence before anything can post here.
         PeekMessage(out _, 0, 0, 0, 0); // create the thread's message queue
@@ -270,8 +270,8 @@ internal sealed class HotkeyService : IDisposable
 
         // A physical press of the hotkey's modifier key resyncs the latched keys with the
         // keyboard state, healing key-ups that were lost.
-        if (!injected && !isUp && (int)data.vkCode is { } key
-            && Hotkey.ModifierKey is { } modifier && key == HotkeyNames.VirtualKey(modifier))
+        if (!injected && !isUp
+            && Hotkey.ModifierKey is { } modifier && (int)data.vkCode == HotkeyNames.VirtualKey(modifier))
             machine.ForgetReleasedKeys(Win32.IsDown);
 
         HookDecision decision;
@@ -310,7 +310,7 @@ internal sealed class HotkeyService : IDisposable
         rehookTimer?.Dispose();
         SystemEvents.SessionSwitch -= OnSessionSwitch;
         SystemEvents.PowerModeChanged -= OnPowerModeChanged;
-        if (ThreadId != 0) PostThreadMessage(ThreadId, WmQuit, 0, 0);
+        if (_threadId != 0) PostThreadMessage(_threadId, WmQuit, 0, 0);
         lock (timers)
         {
             foreach (var t in timers) t.Dispose();

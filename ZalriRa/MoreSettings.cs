@@ -55,7 +55,7 @@ internal sealed class MoreSettings
                 // The style is reset only if the confirmation returns true.
                 if (Alert.Confirm("Reset your style?", "Clears learned examples and the knobs. Name and sign-off stay.", "Reset Style"))
                     app.Style.Reset();
-            }, false, false, true))),
+            }, destructive: true))),
             UI.Section(null, "ZalriRa updates itself from updates.example.",
                 UI.Value("Version", AppInfo.Version),
                 Left(UI.Push("Check for Updates…", app.Updates.CheckNow))));

@@ -136,7 +136,7 @@ sealed class OverlayView
 	{
 		var content = UI.HStack(4,
 			UI.Symbol(UI.Glyph.Pencil, 10, "OnAccent"),
-			UI.Text("Edit", 11, FontWeights.SemiBold, "OnAccent", false, double.PositiveInfinity, TextAlignment.Left));
+			UI.Text("Edit", 11, FontWeights.SemiBold, "OnAccent", false));
 		var tag = new Border
 		{
 			CornerRadius = new CornerRadius(9),
@@ -207,17 +207,17 @@ sealed class OverlayView
 		// Marking an offer saved therefore needs a new Render to change its glyph, title and
 		// colour.
 		bool Saved() => _model.SavedOffers.Contains(offer.Id);
-		string glyph() => Saved() ? UI.Glyph.Check : offer.Kind switch
+		string Glyph() => Saved() ? UI.Glyph.Check : offer.Kind switch
 		{
 			SaveOffer.CommitmentOffer => UI.Glyph.List,
 			SaveOffer.PersonOffer => UI.Glyph.PersonAdd,
 			SaveOffer.AliasOffer => UI.Glyph.At,
 			_ => UI.Glyph.Pin,
 		};
-		string title() => Saved() ? "Saved to Memory" : ChipTitle(offer.Title);
+		string Title() => Saved() ? "Saved to Memory" : ChipTitle(offer.Title);
 		var content = UI.HStack(5,
-			UI.Symbol(glyph(), 11, Saved() ? "Green" : "TextPrimary"),
-			UI.Text(title(), 12, FontWeights.Medium, Saved() ? "Green" : "TextPrimary", false, double.PositiveInfinity, TextAlignment.Left));
+			UI.Symbol(Glyph(), 11, Saved() ? "Green" : "TextPrimary"),
+			UI.Text(Title(), 12, FontWeights.Medium, Saved() ? "Green" : "TextPrimary", false));
 		var chip = new Border
 		{
 			CornerRadius = new CornerRadius(11),
@@ -305,7 +305,7 @@ sealed class OverlayView
 		element.RenderTransform = transform;
 		// The shake waits 150 ms, then runs for 500 ms. Its 13 key frames, for steps 0 to 12, are
 		// spread evenly over that time.
-		var ed = new DoubleAnimationUsingKeyFrames
+		var animation = new DoubleAnimationUsingKeyFrames
 		{
 			BeginTime = TimeSpan.FromMilliseconds(150), Duration = TimeSpan.FromMilliseconds(500),
 		};
@@ -317,9 +317,9 @@ sealed class OverlayView
 			// 3, progress is 0.25, and 8 × sin(1.5π) × 0.925 gives −7.4. Steps 0 and 12 both give
 			// 0, so the row ends where it started.
 			var offset = 8.0 * Math.Sin(progress * Math.PI * 6.0) * (1.0 - progress * 0.3);
-			ed.KeyFrames.Add(new LinearDoubleKeyFrame(offset, KeyTime.FromPercent(progress)));
+			animation.KeyFrames.Add(new LinearDoubleKeyFrame(offset, KeyTime.FromPercent(progress)));
 		}
-		transform.BeginAnimation(TranslateTransform.XProperty, ed);
+		transform.BeginAnimation(TranslateTransform.XProperty, animation);
 	}
 
 	/// <summary>The edit/context/person badges, each with its own tap and hover.</summary>
@@ -472,7 +472,7 @@ sealed class OverlayView
 	/// </summary>
 	private static double Measure(string text, double size) => new FormattedText(
 		text, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-		new Typeface((FontFamily)System.Windows.Application.Current.Resources["UiFont"], FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
+		new Typeface((FontFamily)Application.Current.Resources["UiFont"], FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
 		size, Brushes.Black, 1.0).WidthIncludingTrailingWhitespace;
 
 	/// <summary>A rotating arc in the secondary text colour.</summary>

@@ -109,7 +109,7 @@ internal sealed class OverlayWindow : Window
         left = Math.Min(Math.Max(left, work.Left / dpi + SideMargin), work.Right / dpi - SideMargin - width);
         // The bottom edge lands 36 - 18 = 18 units above the work area's bottom: with a bottom of
         // 1080 and a height of 100, top = 962.
-        double top = work.Bottom / dpi - BottomMargin - height + 18;
+        double top = work.Bottom / dpi - BottomMargin - height + OverlayView.ShadowMargin;
 
         Left = Math.Round(left);
         Top = Math.Round(top);

@@ -311,12 +311,12 @@ internal sealed class ReplyLoop
             return;
         }
 
-        var words = LocalWhisper.Shared;
+        var whisper = LocalWhisper.Shared;
         // A non-null message means the Whisper model isn't ready for the chosen language.
         // EnsureReady is called before the notice, which offers the General settings tab.
-        if (words.NotReadyMessage(Settings.Values.SpeechLanguageEnglishName) is { } notReady)
+        if (whisper.NotReadyMessage(Settings.Values.SpeechLanguageEnglishName) is { } notReady)
         {
-            words.EnsureReady();
+            whisper.EnsureReady();
             _phase = TriggerLogic.Phase.IdlePhase;
             Present(new OverlayMessage(
                 OverlayMessage.MessageKind.Notice,
@@ -682,11 +682,11 @@ internal sealed class ReplyLoop
         }
         else if (fieldText is not null && EditTarget.Whole(fieldText) is { } whole)
         {
-            if (Txt.Len(whole.Item1) > 1200) return tooLong;
+            if (Txt.Len(whole.Text) > 1200) return tooLong;
 
             _editRequest = new EditRequest
             {
-                Original = whole.Item1,
+                Original = whole.Text,
                 Scope = EditRequest.EditScope.WholeField,
             };
         }
@@ -1661,7 +1661,7 @@ internal sealed class ReplyLoop
     /// <summary>A soft peak means the hotkey fired but the mic heard the room, not the user.</summary>
     private OverlayMessage NothingHeard(float peak)
     {
-        if (peak < 0.25f)
+        if (peak < ReplyRules.SpeechLevel)
             return new OverlayMessage(
                 OverlayMessage.MessageKind.Notice,
                 "Didn't hear anything",

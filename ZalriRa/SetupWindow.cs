@@ -39,7 +39,7 @@ sealed class SetupWindow : TalkWindow
 
         // Continue hands off to app.FinishSetup; as the default button it answers Enter, but only
         // while enabled.
-        var go = UI.Push("Continue", app.FinishSetup, true, true);
+        var go = UI.Push("Continue", app.FinishSetup, prominent: true, large: true);
         go.IsDefault = true;
 
         // Continue is docked right and added first, so the waiting text, as the last child, fills

@@ -33,7 +33,7 @@ internal sealed class StyleSettings
                     style.Update(x => x with { LearnFromEdits = on })),
                 p.LearnedExamples.Count > 0
                     ? UI.Row("Learned examples", UI.HStack(8,
-                        UI.Text($"{p.LearnedExamples.Count} of 10", 13, color: "TextPrimary"),
+                        UI.Text($"{p.LearnedExamples.Count} of {StyleProfile.MaxLearned}", 13, color: "TextPrimary"),
                         UI.Push("Clear", () => { style.Update(x => x with { LearnedExamples = Array.Empty<string>() }); RenderLearned(); })))
                     : null);
         }

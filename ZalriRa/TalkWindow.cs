@@ -61,11 +61,11 @@ class TalkWindow : Window
                 ResizeBorderThickness = new Thickness(0), CornerRadius = new CornerRadius(0),
                 UseAeroCaptionButtons = false,
             });
-            var traffic = CloseButton();
-            traffic.HorizontalAlignment = HorizontalAlignment.Right;
-            traffic.VerticalAlignment = VerticalAlignment.Top;
-            WindowChrome.SetIsHitTestVisibleInChrome(traffic, true);
-            _frame.Children.Add(traffic);
+            var close = CloseButton();
+            close.HorizontalAlignment = HorizontalAlignment.Right;
+            close.VerticalAlignment = VerticalAlignment.Top;
+            WindowChrome.SetIsHitTestVisibleInChrome(close, true);
+            _frame.Children.Add(close);
             // Only presses on layout surfaces and text start a drag, so buttons keep their clicks;
             // DragMove throws InvalidOperationException when the left button is no longer down,
             // and that is swallowed.

@@ -56,7 +56,7 @@ internal sealed class Tray : IDisposable
     public void Refresh()
     {
         // Only redraw when something visible changed.
-        var glyph = _app.MenuBarSymbol;
+        var glyph = _app.TraySymbol;
         // With NeedsAttention true and 3 items due, due is 0, so the icon shows no badge.
         var due = _app.NeedsAttention ? 0 : _app.Memory.DueCount; // the badge loses to the warning
         var dark = ThemeManager.TaskbarIsDark();
@@ -121,8 +121,8 @@ internal sealed class Tray : IDisposable
         // The image goes through PNG into a System.Drawing Bitmap because NotifyIcon takes a
         // System.Drawing Icon; GetHicon creates a handle that FromHandle doesn't own, so the icon
         // returned is an owned copy and that handle is destroyed here.
-        using var named = new Bitmap(png);
-        var handle = named.GetHicon();
+        using var image = new Bitmap(png);
+        var handle = image.GetHicon();
         using var borrowed = Icon.FromHandle(handle);
         var owned = (Icon)borrowed.Clone();
         Native.Win32.DestroyIcon(handle);
