@@ -605,9 +605,9 @@ internal sealed class ReplyLoop
             if (await _app.Inserter.CopySelection() is { } copied)
             {
                 Log.App.Info($"Edit target via clipboard: selection, {Txt.Len(copied)} chars");
-                // Every path caps the text to edit at 1200 characters and asks for a smaller
-                // selection beyond that.
-                if (Txt.Len(copied) > 1200)
+                // Every path caps the text to edit at ReplyGuard.MaxDraftCharacters and asks for a
+                // smaller selection beyond that.
+                if (Txt.Len(copied) > ReplyGuard.MaxDraftCharacters)
                     return tooMuch;
 
                 _editRequest = new EditRequest { Original = copied, Scope = EditRequest.EditScope.Selection, ViaClipboard = true };
@@ -618,7 +618,7 @@ internal sealed class ReplyLoop
             // field still holds it.
             if (_lastTyped is { } typed && typed.Pid == target.Pid
                 && DateTime.UtcNow - typed.At < TimeSpan.FromMinutes(15)
-                && Txt.Len(typed.Text) <= 1200)
+                && Txt.Len(typed.Text) <= ReplyGuard.MaxDraftCharacters)
             {
                 // Selects backward by the length with CRLF folded to LF. For example,
                 // "Hi\r\nthanks" has 10 characters and selects back 9.
@@ -670,7 +670,7 @@ internal sealed class ReplyLoop
         // 8000 characters, is kept as surroundings.
         if (target.SelectedText is { } selection && !Txt.IsBlank(selection))
         {
-            if (Txt.Len(selection) > 1200) return tooLong;
+            if (Txt.Len(selection) > ReplyGuard.MaxDraftCharacters) return tooLong;
 
             _editRequest = new EditRequest
             {
@@ -682,7 +682,7 @@ internal sealed class ReplyLoop
         }
         else if (fieldText is not null && EditTarget.Whole(fieldText) is { } whole)
         {
-            if (Txt.Len(whole.Text) > 1200) return tooLong;
+            if (Txt.Len(whole.Text) > ReplyGuard.MaxDraftCharacters) return tooLong;
 
             _editRequest = new EditRequest
             {
@@ -1828,12 +1828,12 @@ internal sealed class ReplyLoop
         // Replaces any earlier cap timer. On its tick it finishes only a session that is still
         // listening, so a cap armed for an earlier session does nothing later.
         _speechCap?.Stop();
-        _speechCap = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        _speechCap = new DispatcherTimer { Interval = TimeSpan.FromSeconds(ReplyGuard.MaxSpeechSeconds) };
         _speechCap.Tick += (_, _) =>
         {
             _speechCap?.Stop();
             if (_phase is not TriggerLogic.Phase.Listening) return;
-            Log.Speech.Info("Speech cap reached (30s)");
+            Log.Speech.Info($"Speech cap reached ({ReplyGuard.MaxSpeechSeconds}s)");
             FinishListening();
         };
         _speechCap.Start();
