@@ -52,7 +52,7 @@ public sealed class ConfirmSaveFlow
 		// A `To:` addressed to someone else — the thing outbound scanning skipped.
 		MemoryDetector.Sender addressed = null;
 		// Empty when ownName is null or empty, so Recipient then has no own names to exclude.
-		var own = new[] { ownName }.Where(n => !string.IsNullOrEmpty(n)).Select(n => n).ToList();
+		var own = new[] { ownName }.Where(n => !string.IsNullOrEmpty(n)).ToList();
 		if (context != null && MemoryDetector.Recipient(context.Text, own) is { } rcpt)
 			addressed = new MemoryDetector.Sender(rcpt.Name, rcpt.Email);
 

@@ -97,7 +97,7 @@ public static class PromptBuilder
     /// </summary>
     public static readonly string MessageScopeRule =
         "ZalriRa only writes a short message the user will send: an email, a Slack message, or a chat reply. A little is fine: fix a sentence, make it more formal, or translate that reply. Do not write code, a program, a script, an essay, homework, an article, or anything that is not that short message. If they ask for any of those, or for more than a short reply, do not write it and do not apologise at length. Output only one short refusal in the language they spoke, saying this is for replies, not long documents or code. The message must stay under "
-        + ReplyGuard.MaxDraftCharacters.ToString() + " characters.";
+        + ReplyGuard.MaxDraftCharacters + " characters.";
 
     // Prompt for drafting a message, then for editing a piece of a message.
     public static readonly string CorePrompt = @"You write the message the user dictated, ready for them to send as themselves.
@@ -141,7 +141,7 @@ Rules:
 - " + MessageScopeRule + @"
 - Plain text only: no Markdown.
 - If the instruction is unclear, make the smallest change that fits it.
-- Speech recognition often mishears names. Spell my name exactly as I give it below, even where the dictation spells it differently, and other people's names the way the conversation or my notes spell them.";
+- " + NameRule;
 
     public static DraftPrompt Prompt(DraftInput input)
     {
@@ -153,7 +153,7 @@ Rules:
         }
         // The leading newline and dash make the name-spelling rule one more bullet of CorePrompt's
         // rules list, which ends the string.
-        var system = CorePrompt + "\n- Speech recognition often mishears names. Spell my name exactly as I give it below, even where the dictation spells it differently, and other people's names the way the conversation or my notes spell them.";
+        var system = CorePrompt + "\n- " + NameRule;
         // editingSelection is false here, so email drafts always get the layout instruction from
         // EmailLayout.
         system += "\n\n" + SurfaceSection(input, editingSelection: false);
@@ -342,13 +342,12 @@ Rules:
     /// </summary>
     public static string Origin(PackedContext context)
     {
-        var word = context.Source switch
+        return context.Source switch
         {
             PackedContext.ContextSource.Selection => context.Truncated ? "I selected it; long, trimmed in the middle" : "I selected it",
             PackedContext.ContextSource.Clipboard => context.Truncated ? "I copied it; long, trimmed in the middle" : "I copied it",
             _ => context.Truncated ? "the conversation on my screen around where I'm typing; only the part nearest my message" : "the conversation on my screen around where I'm typing"
         };
-        return word;
     }
 
     // The window title with secrets redacted, capped at 200 characters; null when nothing usable is left.
