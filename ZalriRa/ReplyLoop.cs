@@ -677,7 +677,7 @@ internal sealed class ReplyLoop
                 Original = selection.Replace("\r\n", "\n").Replace('\r', '\n'),
                 Scope = EditRequest.EditScope.Selection,
                 // So the drafter composes for where the text sits in its message.
-                Surrounding = fieldText is null ? null : Txt.Prefix(fieldText, 8000),
+                Surrounding = fieldText is null ? null : Txt.Prefix(fieldText, EditRequest.MaxCharacters),
             };
         }
         else if (fieldText is not null && EditTarget.Whole(fieldText) is { } whole)
