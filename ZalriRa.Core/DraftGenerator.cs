@@ -52,8 +52,8 @@ public sealed class DraftGenerator
             throw new DraftError.EmptyResponse();
 
         string text = ReplyGuard.ForInsert(Layout(modelText, input), input.Intent);
-        if (text != modelText && Txt.Len(modelText) > 1200)
-            Log.Draft.Info($"Draft over {1200} characters; inserted a refusal");
+        if (text != modelText && Txt.Len(modelText) > ReplyGuard.MaxDraftCharacters)
+            Log.Draft.Info($"Draft over {ReplyGuard.MaxDraftCharacters} characters; inserted a refusal");
 
         // Splitting on '\n' counts a text with no newline as one line, and "a\nb" as two.
         int lines = text.Split('\n').Length;

@@ -47,9 +47,9 @@ public static class PersonMatcher
             if (person.Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length >= 2)
                 Note(person.Name, 80);
 
-            var first2 = MemoryStore.Fold(person.FirstName);
+            var foldedFirst = MemoryStore.Fold(person.FirstName);
             // A first name shorter than three letters is too weak to count on its own.
-            if (Txt.Len(first2) >= 3 && firstNames.TryGetValue(first2, out var sharing) && sharing == 1)
+            if (Txt.Len(foldedFirst) >= 3 && firstNames.TryGetValue(foldedFirst, out var sharing) && sharing == 1)
                 Note(person.FirstName, 30);
 
             if (score == 0) continue;

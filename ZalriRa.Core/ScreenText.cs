@@ -114,18 +114,18 @@ public static class ScreenText
 
         // When nothing follows, what came before may use the whole budget; otherwise it is capped
         // at 7,500 characters and what follows gets the rest.
-        var counterpartBudget = after.Length == 0 ? MaxCharacters : 7_500;
+        var ownBudget = after.Length == 0 ? MaxCharacters : 7_500;
         // With before at 9,000 and after at 4,000, before is cut to 7,500 with a marker at its
         // start. That leaves 2,500 for after, which is cut with a marker at its end.
-        var ownBudget = MaxCharacters - Math.Min(beforeLength, counterpartBudget);
+        var counterpartBudget = MaxCharacters - Math.Min(beforeLength, ownBudget);
 
-        var own = beforeLength > counterpartBudget ? "[…]\n" + Txt.Suffix(before, counterpartBudget) : before;
-        var counterpart = afterLength > ownBudget ? Txt.Prefix(after, ownBudget) + "\n[…]" : after;
+        var own = beforeLength > ownBudget ? "[…]\n" + Txt.Suffix(before, ownBudget) : before;
+        var counterpart = afterLength > counterpartBudget ? Txt.Prefix(after, counterpartBudget) + "\n[…]" : after;
 
         // Empty pieces are dropped so that no stray newline appears, and Truncated is set when
         // either side was cut; the markers are not counted against the budget.
         return new(string.Join("\n", new[] { own, counterpart }.Where(s => s.Length > 0)),
-            beforeLength > counterpartBudget || afterLength > ownBudget, nodes);
+            beforeLength > ownBudget || afterLength > counterpartBudget, nodes);
     }
 
     public sealed record Conversation(string Text, bool Truncated, int Nodes)
