@@ -272,20 +272,20 @@ public sealed class AccountStore
             // Remaining months are clamped at zero, and missing usage counts as zero. For example,
             // a limit of 100 with 103 used gives 0, and no recorded usage gives 100. The result is
             // null when there is no monthly limit.
-            int? monthLeft = e.Limits.Month is { } monthLimit
-                ? Math.Max(0, monthLimit - (e.Usage.Month ?? 0))
+            int? monthLeft = e.Limits.Month is { } limit
+                ? Math.Max(0, limit - (e.Usage.Month ?? 0))
                 : null;
             // The Appsumo plan shows only the monthly count, whatever daily limit it has.
             if (Plan == Plan.Appsumo && e.Limits.Month is { } appMonth && monthLeft is { } appLeft)
             {
-                return $"{appLeft} of {(int)appMonth} left this month";
+                return $"{appLeft} of {appMonth} left this month";
             }
             // Other non-Pro plans need both limits to get a line. For example, day 10 with 4 used
             // and month 100 with 37 used reads '6 of 10 left today · 63 of 100 left this month'.
-            if (e.Limits.Day is { } dayLimit && e.Limits.Month is { } monthLimit2 && monthLeft is { } monthLeftNow)
+            if (e.Limits.Day is { } dayLimit && e.Limits.Month is { } monthLimit && monthLeft is { } monthLeftNow)
             {
                 int dayLeft = Math.Max(0, dayLimit - (e.Usage.Day ?? 0));
-                return $"{dayLeft} of {(int)dayLimit} left today · {monthLeftNow} of {(int)monthLimit2} left this month";
+                return $"{dayLeft} of {dayLimit} left today · {monthLeftNow} of {monthLimit} left this month";
             }
             // A daily limit without a monthly one, a monthly limit without a daily one, or no
             // limits at all gives no line.

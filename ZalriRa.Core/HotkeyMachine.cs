@@ -293,8 +293,8 @@ public sealed class HotkeyMachine
         // passes.
         var mods = CurrentMods();
         // The modifiers of the combo's edit form begin an edit press.
-        var plain = combo.EditCombo is { } editCombo && mods == editCombo.Modifiers;
-        if (mods != combo.Modifiers && !plain)
+        var edit = combo.EditCombo is { } editCombo && mods == editCombo.Modifiers;
+        if (mods != combo.Modifiers && !edit)
         {
             return HookDecision.Pass;
         }
@@ -303,7 +303,7 @@ public sealed class HotkeyMachine
         // A press already down is kept as it is; the key is still claimed and swallowed.
         if (!_isDown)
         {
-            BeginPress(key.Time, false, plain);
+            BeginPress(key.Time, false, edit);
         }
         // Win or Alt keys held now are masked, so releasing them after the combo is not taken as a
         // lone tap.
