@@ -249,7 +249,7 @@ internal static class UI
         // the button style.
         var button = new Button
         {
-            Content = destructive ? (object)Text(title, 13, null, "Red", false) : title,
+            Content = destructive ? Text(title, 13, null, "Red", false) : title,
             Style = (Style)Application.Current.Resources[prominent ? "ProminentButton" : "PushButton"],
             ToolTip = help,
         };
