@@ -133,7 +133,7 @@ internal sealed class AccountSettings
 			// Business accounts get no upgrade buttons.
 			if (account.Plan != Plan.Business)
 			{
-				var pro = UI.Push("Pro · $5.99/month", () => billing.Subscribe(annual: false), prominent: true);
+				var pro = UI.Push($"Pro · {AccountStore.ProPrice}", () => billing.Subscribe(annual: false), prominent: true);
 				var yearly = UI.Push("Yearly", () => billing.Subscribe(annual: true));
 				// Both buttons stay disabled while billing is busy; the next Billing.Changed
 				// render brings them back.

@@ -24,7 +24,7 @@ internal static class Benchmark
             Console.WriteLine(line);
         }
         // Samples are always 16 kHz after ReadWav, so 48000 samples prints 3.0 s.
-        Out($"Audio: {samples.Length / 16000.0:0.0} s, {Environment.ProcessorCount} logical processors");
+        Out($"Audio: {samples.Length / (double)SpeechCapture.SampleRate:0.0} s, {Environment.ProcessorCount} logical processors");
 
         foreach (var engine in new[] { "gpu", "cpu" })
         {
@@ -69,10 +69,10 @@ internal static class Benchmark
                 sum += BitConverter.ToInt16(raw, (i * format.Channels + ch) * 2) / 32768f;
             mono[i] = sum / format.Channels;
         }
-        if (format.SampleRate == 16000) return mono;
+        if (format.SampleRate == SpeechCapture.SampleRate) return mono;
         // At 48 kHz the ratio is 3, so output sample i takes input sample 3i and the length
         // becomes frames / 3; at 44.1 kHz it is 2.75625, and indexes are truncated.
-        double ratio = format.SampleRate / 16000.0;
+        double ratio = format.SampleRate / (double)SpeechCapture.SampleRate;
         var resampled = new float[(int)(frames / ratio)];
         for (int i = 0; i < resampled.Length; i++)
             resampled[i] = mono[(int)(i * ratio)];

@@ -172,7 +172,7 @@ internal sealed class LocalWhisper
         // One second of zeros at 16 kHz. warming makes Transcribe use _factory directly, because
         // Loaded would await _setup, the very task running this warm-up. Errors are ignored so a
         // failed warm-up still reaches Ready.
-        var silence = new float[16_000];
+        var silence = new float[SpeechCapture.SampleRate];
         try { await Transcribe(silence, "en", null, default, warming: true); }
         catch { }
     }
@@ -248,7 +248,7 @@ internal sealed class LocalWhisper
     public async Task<string> Transcribe(float[] samples, string languageCode, IReadOnlyList<string>? hints, CancellationToken ct, bool warming = false)
     {
         // 1,600 samples is 0.1 s at 16 kHz. Shorter input returns empty without loading the model.
-        if (samples.Length < 16_000 / 10) return "";           // under a tenth of a second is noise in a trench coat
+        if (samples.Length < SpeechCapture.SampleRate / 10) return "";           // under a tenth of a second is noise in a trench coat
         var factory = warming ? _factory! : await Loaded();
         // Cancellation while waiting throws before the try, so the semaphore is not released for a
         // slot it never took.
@@ -280,7 +280,7 @@ internal sealed class LocalWhisper
                 parts.Add(segment.Text);
             var text = Txt.Trim(string.Join(" ", parts));
             if (!warming)
-                Log.Speech.Info($"Whisper ({Engine}) transcribed {samples.Length / 16_000.0:0.0} s in {(DateTime.UtcNow - started).TotalMilliseconds:0} ms");
+                Log.Speech.Info($"Whisper ({Engine}) transcribed {samples.Length / (double)SpeechCapture.SampleRate:0.0} s in {(DateTime.UtcNow - started).TotalMilliseconds:0} ms");
             return IsNoise(text) ? "" : text;
         }
         finally
@@ -294,7 +294,7 @@ internal sealed class LocalWhisper
     /// encoded at 20 ms of audio per step (audio_ctx 50 per second) plus about 2.5 s of headroom,
     /// at least 256 and at most 1500.
     public static int AudioContext(int sampleCount)
-        => Math.Clamp((int)Math.Ceiling(sampleCount / 16_000.0 * 50) + 128, 256, 1500);
+        => Math.Clamp((int)Math.Ceiling(sampleCount / (double)SpeechCapture.SampleRate * 50) + 128, 256, 1500);
 
     /// Safety net for the rare silence/noise pass: Whisper's known outputs for no speech at all.
     static bool IsNoise(string text)

@@ -18,7 +18,7 @@ internal sealed class SpeechCapture
     /// <summary>Listening couldn't start or speech isn't ready; the message is for the user.</summary>
     public sealed class CaptureError(string message) : Exception(message);
 
-    private const int SampleRate = 16_000;
+    public const int SampleRate = 16_000;
     private static readonly string? DebugAudio = Build.Switch("ZALRIRA_DEBUG_AUDIO");
 
     public static bool UsesDebugAudio => !string.IsNullOrEmpty(DebugAudio);
