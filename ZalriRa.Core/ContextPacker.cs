@@ -110,7 +110,7 @@ public sealed class ContextPacker
             return Make(sel, PackedContext.ContextSource.Selection);
         }
 
-        if (Normalize(screen) is { } scr && Txt.Len(scr) >= 120)
+        if (Normalize(screen) is { } scr && Txt.Len(scr) >= ScreenText.MinimumCharacters)
         {
             return Make(scr, PackedContext.ContextSource.Screen);
         }
