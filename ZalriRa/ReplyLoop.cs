@@ -1477,7 +1477,7 @@ internal sealed class ReplyLoop
                 : new DraftDetails.ConversationInfo
                 {
                     Status = DraftDetails.ConversationStatus.TooLittle,
-                    Note = "Read the screen but found less than 120 characters around the field, so no thread was sent.",
+                    Note = $"Read the screen but found less than {ScreenText.MinimumCharacters} characters around the field, so no thread was sent.",
                 };
 
         // The read's timing and element counts are added in every case.
