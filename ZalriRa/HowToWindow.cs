@@ -60,7 +60,7 @@ sealed class HowToWindow : TalkWindow
             });
 
         var list = UI.VStack(10, steps.Select((step, i) => (UIElement)UI.Text($"{i + 1}.  {step}", 13)).ToArray());
-        var next = page == 0 ? UI.Push("Next", () => Show(1), true, true) : UI.Push("Got it", _onClose, true, true);
+        var next = page == 0 ? UI.Push("Next", () => Show(1), prominent: true, large: true) : UI.Push("Got it", _onClose, prominent: true, large: true);
         next.IsDefault = true;
         next.HorizontalAlignment = HorizontalAlignment.Right;
 
